@@ -479,7 +479,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     ConnectDB1.Close();
                 }
 
-                DataTable indexTable = KJAZipClassName.FunGetSensorIndexTab(m_strMineCode,m_strGroupCode);
+                DataTable indexTable = KJAMineLevlInfo.FunGetSensorIndexTab(m_strMineCode,m_strGroupCode);
 
                 for (int i = 0; i < indexTable.Rows.Count;i++ )
                 {

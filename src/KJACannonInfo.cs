@@ -265,9 +265,47 @@ namespace IXVOTEC.MSRP.KJADataSampling
     #region 从数据库中获取放炮信息
 
 
+    /// <summary>
+    /// Reads the latest saved blast (by end time) back from CannonInfo. The start and end points
+    /// carry only their times, since the table keeps no values for them. Null when there is no
+    /// row or on error.
+    /// </summary>
     public static KJACannonInfo FunGetCannonInfoByDB()
     {
-        return null;
+        try
+        {
+            KJACannonInfo pCannonInfo = null;
+            SqlConnection Connection = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
+            SqlCommand Command = Connection.CreateCommand();
+            Command.CommandText = "SELECT TOP 1 * FROM " + KJAZipClassName.GetFullTableName(EnumTableName.CANNONINFO) + " ORDER BY EndTime DESC";
+            using (Connection)
+            {
+                Connection.Open();
+                SqlDataReader Reader = Command.ExecuteReader();
+                if (Reader.Read())
+                {
+                    pCannonInfo = new KJACannonInfo(Reader["SensorCode"].ToString(), Reader["MineCode"].ToString(), Reader["GroupCode"].ToString());
+                    // The end point is set before the start point, so its setter runs no peak query.
+                    pCannonInfo.ProCannonEndPnt = new KJAPoint();
+                    pCannonInfo.ProCannonEndPnt.ProDataTimeValue = Convert.ToDateTime(Reader["EndTime"]);
+                    pCannonInfo.ProCannonStartPnt = new KJAPoint();
+                    pCannonInfo.ProCannonStartPnt.ProDataTimeValue = Convert.ToDateTime(Reader["StartTime"]);
+                    pCannonInfo.ProCannonPlanStartTime = pCannonInfo.ProCannonStartPnt.ProDataTimeValue;
+                    pCannonInfo.ProPeakValuePnt = new KJAPoint();
+                    pCannonInfo.ProPeakValuePnt.ProSensorValue = Convert.ToSingle(Reader["MaxValue"]);
+                    pCannonInfo.ProPeakValuePnt.ProDataTimeValue = Convert.ToDateTime(Reader["MaxTime"]);
+                    pCannonInfo.ProCannonLenth = Convert.ToSingle(Reader["Distence"]);
+                    pCannonInfo.ProCannonPlanID = Convert.ToInt32(Reader["CannonPlanID"]);
+                    pCannonInfo.ProConfirmUserID = Reader["UserID"].ToString();
+                }
+                Connection.Close();
+            }
+            return pCannonInfo;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
     }
         #endregion
 

@@ -391,7 +391,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 MoveAndSaveDataToKJADB sensorValueSampling = new MoveAndSaveDataToKJADB(m_MineCode,
                      m_GroupCode, m_KJASysInfo);
 
-                DataTable KJADataTable = KJAZipClassName.FunGetSensorIndexTab(m_MineCode, m_GroupCode);
+                DataTable KJADataTable = KJAMineLevlInfo.FunGetSensorIndexTab(m_MineCode, m_GroupCode);
                 // Keeps further ticks from starting while this run reads and stores data; the Stop
                 // below has the same effect.
                 m_SamplingTimer.Enabled = false;
@@ -444,7 +444,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     // Only the counts are compared, so swapping one sensor for another keeps the
                     // flag unset. Nothing in this class clears the flag once it is set.
                     m_IsSensorAddOrDelete = true;
-                    KJADataTable = KJAZipClassName.FunGetSensorIndexTab(m_MineCode, m_GroupCode);
+                    KJADataTable = KJAMineLevlInfo.FunGetSensorIndexTab(m_MineCode, m_GroupCode);
                 }
                 
                

@@ -62,9 +62,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
             m_ServerMessagePath = pServerMessagePath;
 
             this.m_WKFaceInfo = new WKFaceInfo(m_strSensorCode,EnuSensorType.WKFace,true);
-            // The subscription is never removed, so the message path keeps this object alive for
+            // The subscriptions are never removed, so the message path keeps this object alive for
             // as long as the path itself lives.
             m_ServerMessagePath.HANDLER_ClientStopCannon += new EVENT_ClientStopCannon(this.FunOnClientCancelCannon);
+            m_ServerMessagePath.HANDLER_UserConfirmCannon += new EVENT_ClientConfireCannon(this.FunOnUserConfirmCannon);
 		}
         #endregion
 
@@ -111,6 +112,17 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
         }
 
+
+        /// <summary>
+        /// 井下确认：把确认的用户记到本工作面正在进行的放炮上，其它工作面或没有放炮时不处理
+        /// </summary>
+        private void FunOnUserConfirmCannon(string strWKFaceID, string strUserName)
+        {
+            if (this.m_WKFaceInfo.ProWKFaceID == strWKFaceID && m_IsCannonStart)
+            {
+                this.m_KJACannonInfo.ProConfirmUserID = strUserName;
+            }
+        }
 
         /// <summary>
         /// 返回是否有放炮引起的新的比值

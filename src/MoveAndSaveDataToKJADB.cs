@@ -229,7 +229,8 @@ String strExecuteSQL = "			";
                     strSaveRecentTime = Convert.ToDateTime(CurrentInfo.RecTimeValue); ;
                     // The cutoff is RecTime minus GetRealDataInterv days. For example, RecTime
                     // 10:00 with an interval of 1 gives 10:00 the day before. A last save later
-                    // than the cutoff skips the sensor.
+                    // than the cutoff skips the sensor. The cutoff goes into the SQL with its full
+                    // date and time.
                     strtempSaveHistoryTime = strSaveRecentTime.AddDays(-1 * 
                         m_SysSetting.GetRealDataInterv);
                     if (strSaveHistoryTime > strtempSaveHistoryTime)
@@ -239,11 +240,11 @@ String strExecuteSQL = "			";
                         "(SensorCode,DataValue,RecTime,Color,EvFlag,Perp,Flag,KvValue) "
                         + "SELECT SensorCode,DataValue,RecTime,Color,EvFlag,Perp,Flag,KvValue FROM " +
                         KJAZipClassName.GetFullTableNameByShortName(strSensorRecentTable) +
-                        " WHERE RecTime<'" + strtempSaveHistoryTime.ToLongTimeString() + "'";
+                        " WHERE RecTime<'" + strtempSaveHistoryTime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
 
                     strTempDeleteSentence = "DELETE FROM " + KJAZipClassName.GetFullTableNameByShortName(strSensorRecentTable) +
-                        " WHERE RecTime<'" + strtempSaveHistoryTime.ToLongTimeString() + "'";
+                        " WHERE RecTime<'" + strtempSaveHistoryTime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
                     try
                     {

@@ -1,0 +1,99 @@
+using System;
+using System.Data.SqlClient;
+
+namespace IXVOTEC.MSRP.KJASystemInfo
+{
+    /// <summary>
+    /// 系统参数（SystemParameter表中本矿本组的一行），没有时各值为0
+    /// </summary>
+    public class KJASystemParameterSetting
+    {
+        private int m_CheckInterv = 0;
+        private string m_strCheckTime = "";
+        private int m_RealDataInterv = 0;
+        private int m_SampleInterv = 0;
+        private int m_KJType = 0;
+
+        public KJASystemParameterSetting(string strMineCode, string strGroupCode)
+        {
+            try
+            {
+                SqlConnection ConnectDB = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
+                SqlCommand MySQLCmd = ConnectDB.CreateCommand();
+                MySQLCmd.CommandText = "SELECT CheckInterv,CheckTime,RealDataInterv,SampleInterv,KJType FROM "
+                    + KJAZipClassName.GetFullTableName(EnumTableName.SystemParameter)
+                    + " WHERE MineCode=@MineCode AND GroupCode=@GroupCode";
+                MySQLCmd.Parameters.AddWithValue("@MineCode", (object)strMineCode ?? "");
+                MySQLCmd.Parameters.AddWithValue("@GroupCode", (object)strGroupCode ?? "");
+                using (ConnectDB)
+                {
+                    ConnectDB.Open();
+                    SqlDataReader Reader = MySQLCmd.ExecuteReader();
+                    if (Reader.Read())
+                    {
+                        m_CheckInterv = Convert.ToInt32(Reader["CheckInterv"]);
+                        m_strCheckTime = Reader["CheckTime"].ToString().Trim();
+                        m_RealDataInterv = Convert.ToInt32(Reader["RealDataInterv"]);
+                        m_SampleInterv = Convert.ToInt32(Reader["SampleInterv"]);
+                        m_KJType = Convert.ToInt32(Reader["KJType"]);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+            }
+        }
+
+        /// <summary>
+        /// 数据转移检测间隔（小时）
+        /// </summary>
+        public int GetCheckInterv
+        {
+            get
+            {
+                return m_CheckInterv;
+            }
+        }
+        /// <summary>
+        /// 全部转移的时刻（小时，不补零）
+        /// </summary>
+        public string GetCheckTime
+        {
+            get
+            {
+                return m_strCheckTime;
+            }
+        }
+        /// <summary>
+        /// 近期表保留的天数
+        /// </summary>
+        public int GetRealDataInterv
+        {
+            get
+            {
+                return m_RealDataInterv;
+            }
+        }
+        /// <summary>
+        /// 采样间隔（毫秒）
+        /// </summary>
+        public int GetSampleInterv
+        {
+            get
+            {
+                return m_SampleInterv;
+            }
+        }
+        /// <summary>
+        /// KJ系统类型：1为KJ2003，其它为KJ2005
+        /// </summary>
+        public int KJType
+        {
+            get
+            {
+                return m_KJType;
+            }
+        }
+    }
+}
