@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using IXVOTEC.MSRP.KJACommon;
 using IXVOTEC.MSRP.KJADataSampling;
@@ -119,6 +121,31 @@ namespace KJADataServer.Tests
             DataTable RealData = KJATestDB.Query("SELECT SensorCode,DataValue FROM dbo.G01M01RealData ORDER BY SensorCode");
             Assert.Equal(0.30, Convert.ToDouble(RealData.Rows[0]["DataValue"]), 3);
             Assert.Equal(0.21, Convert.ToDouble(RealData.Rows[1]["DataValue"]), 3);
+        }
+
+        /// <summary>
+        /// The text of the event log entries written while one tick samples an empty KJ table
+        /// (MONO_EVENTLOG_TYPE=local:folder, as the README's test command sets it).
+        /// </summary>
+        private string FunLogOfAnEmptyKJTick(int KJType)
+        {
+            KJATestDB.ResetGroup(100, KJType, 1);
+            string strLogFolder = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), MonitorCommon.MSRPDiagnostics.MSRPEventLogName);
+            Func<string, int> EntryNumber = strFile => int.Parse(Path.GetFileNameWithoutExtension(strFile));
+            int LastEntry = Directory.Exists(strLogFolder) ? Directory.GetFiles(strLogFolder).Select(EntryNumber).DefaultIfEmpty(0).Max() : 0;
+            FunSample(new KJFeeder().Add());
+            return string.Join("\n", Directory.GetFiles(strLogFolder).Where(strFile => EntryNumber(strFile) > LastEntry).Select(File.ReadAllText));
+        }
+
+        [Fact]
+        public void KJTypeOneTakesThe2003ReaderAndOtherTypesThe2005Reader()
+        {
+            string strLog2003 = FunLogOfAnEmptyKJTick(1);
+            Assert.Contains("没有获取到kj2003的数据", strLog2003);
+            Assert.DoesNotContain("KJ2005", strLog2003);
+            string strLog2005 = FunLogOfAnEmptyKJTick(2);
+            Assert.Contains("没有获取到KJ2005的数据", strLog2005);
+            Assert.DoesNotContain("kj2003", strLog2005);
         }
 
         [Fact]

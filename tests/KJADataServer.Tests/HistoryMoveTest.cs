@@ -1,0 +1,131 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.Reflection;
+using System.Threading;
+using IXVOTEC.MSRP.KJACommon;
+using IXVOTEC.MSRP.KJADataSampling;
+using IXVOTEC.MSRP.KJASystemInfo;
+using Xunit;
+
+namespace KJADataServer.Tests
+{
+    /// <summary>
+    /// FunStartMoveInterv (CheckDataPlan) and SaveSensorInfoToHistoryTable, with RealDataInterv 7 days.
+    /// </summary>
+    public class HistoryMoveTest
+    {
+        private readonly DateTime m_Now = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
+
+        /// <summary>
+        /// One sampling tick creates 001A01, 001A02 and 001D01 with their tables and index rows.
+        /// </summary>
+        private Hashtable FunCreateSensors()
+        {
+            KJATestDB.ResetGroup(100, 2, 1);
+            KJFeeder Feeder = new KJFeeder().Add("001A01", "0.30", m_Now, "001A02", "0.20", m_Now, "001D01", "开", m_Now);
+            KJAMineLevlInfo MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
+            MineLevlInfo.On_KJARealDataReleasetEvent += Feeder.OnRelease;
+            Feeder.Run(() => MineLevlInfo.FunStartSampling(KJSystemDBType.KJSQLSERVER));
+            Thread.Sleep(50);
+            MineLevlInfo.FunStopSampling();
+            return Feeder.Published[0];
+        }
+
+        private void FunAddRecent(string strSensor, DateTime RecTime)
+        {
+            KJATestDB.Execute("INSERT INTO dbo.G01M01" + strSensor + "RecentData (SensorCode,DataValue,RecTime) VALUES (@Sensor,0.5,@RecTime)",
+                "@Sensor", strSensor, "@RecTime", RecTime);
+        }
+
+        private void FunAddLog(string strSensor, DateTime SaveTime)
+        {
+            KJATestDB.Execute("INSERT INTO dbo.G01M01ReadNormalDataLog (SensorCode,SaveTime,SaveMode) VALUES (@Sensor,@SaveTime,0)",
+                "@Sensor", strSensor, "@SaveTime", SaveTime);
+        }
+
+        private int FunCount(string strSql)
+        {
+            return KJATestDB.Query(strSql).Rows.Count;
+        }
+
+        /// <summary>
+        /// Starts the plan of a new KJAMineLevlInfo with its hourly timer set to 200 ms, waits for a
+        /// log row newer than the test start, then stops the plan.
+        /// </summary>
+        private void FunRunCheckPlanOnce()
+        {
+            KJAMineLevlInfo MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
+            CheckDataPlan Plan = (CheckDataPlan)typeof(KJAMineLevlInfo).GetField("m_CheckDataInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MineLevlInfo);
+            ((System.Timers.Timer)typeof(CheckDataPlan).GetField("m_CheckDataTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plan)).Interval = 200;
+            DateTime Started = DateTime.Now.AddSeconds(-1);
+
+            Assert.True(MineLevlInfo.FunStartMoveInterv());
+            for (int i = 0; i < 100 && FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SaveTime>'" + Started.ToString("yyyy-MM-dd HH:mm:ss") + "'") == 0; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(300);
+            Plan.StopCheck();
+        }
+
+        [Fact]
+        public void ThePlanMovesOldRowsOfSensorsSavedADayAgoAndLogsIt()
+        {
+            FunCreateSensors();
+            FunAddRecent("001A01", m_Now.AddDays(-10));
+            FunAddRecent("001A01", m_Now.AddDays(-1));
+            FunAddLog("001A01", m_Now.AddDays(-2));
+            // saved two hours ago: left alone
+            FunAddRecent("001A02", m_Now.AddDays(-10));
+            FunAddLog("001A02", m_Now.AddHours(-2));
+            // 001D01 has no log row: it only gets one
+            FunRunCheckPlanOnce();
+
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A01HistoryData"));
+            Assert.Equal(0, FunCount("SELECT * FROM dbo.G01M01001A01RecentData WHERE RecTime<'" + m_Now.AddDays(-7).ToString("yyyy-MM-dd HH:mm:ss") + "'"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A01RecentData"));
+            Assert.Equal(0, FunCount("SELECT * FROM dbo.G01M01001A02HistoryData"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A02RecentData"));
+            Assert.NotEqual(0, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A01' AND SaveTime>'" + m_Now.ToString("yyyy-MM-dd HH:mm:ss") + "'"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A02'"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001D01'"));
+        }
+
+        [Fact]
+        public void ThePlanSyncsIndexAddressesWithTheKJDefinitions()
+        {
+            FunCreateSensors();
+            KJATestDB.Execute("UPDATE kj.G01M01SensorDefine SET Address='2-9' WHERE Point='001A01'");
+            FunRunCheckPlanOnce();
+
+            DataTable Index = KJATestDB.Query("SELECT SensorCode,Address FROM dbo.G01M01SensorIndex ORDER BY SensorCode");
+            Assert.Equal("2-9", Index.Rows[0]["Address"]);
+            Assert.Equal("1-2", Index.Rows[1]["Address"]);
+        }
+
+        [Fact]
+        public void AZeroCheckIntervBuildsNoPlan()
+        {
+            KJATestDB.ResetGroup(100, 2, 0);
+            Assert.False(new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode).FunStartMoveInterv());
+        }
+
+        [Fact]
+        public void SaveSensorInfoToHistoryTableMovesRowsBeforeTheFullCutoff()
+        {
+            Hashtable SensorValueCol = FunCreateSensors();
+            FunAddRecent("001A01", m_Now.AddDays(-10));
+            FunAddRecent("001A01", m_Now.AddDays(-6));
+            FunAddLog("001A01", m_Now.AddDays(-8));
+            MoveAndSaveDataToKJADB MoveInfo = new MoveAndSaveDataToKJADB(KJATestDB.MineCode, KJATestDB.GroupCode,
+                new KJASystemParameterSetting(KJATestDB.MineCode, KJATestDB.GroupCode));
+
+            Assert.True(MoveInfo.SaveSensorInfoToHistoryTable(SensorValueCol));
+            DataTable History = KJATestDB.Query("SELECT RecTime FROM dbo.G01M01001A01HistoryData");
+            Assert.Single(History.Rows);
+            Assert.Equal(m_Now.AddDays(-10), Convert.ToDateTime(History.Rows[0][0]));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A01RecentData"));
+        }
+    }
+}
