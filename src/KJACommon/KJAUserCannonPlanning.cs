@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using IXVOTEC.MSRP.KJASystemInfo;
 
@@ -20,31 +21,16 @@ namespace IXVOTEC.MSRP.KJACommon
         /// </summary>
         public KJAUserCannonPlanning(string strWKFaceID)
         {
-            try
+            DataTable PlanTab = KJAZipClassName.FunFillTable("SELECT TOP 1 PlanningID,UserID,CreateTime,EffectTimeInterv FROM "
+                + KJAZipClassName.GetFullTableName(EnumTableName.UserCannonPlanning) + " WHERE WKFaceID=@WKFaceID AND IsUsed='0' ORDER BY CreateTime DESC",
+                "@WKFaceID", strWKFaceID);
+            if (PlanTab != null && PlanTab.Rows.Count > 0)
             {
-                SqlConnection ConnectDB = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
-                SqlCommand MySQLCmd = ConnectDB.CreateCommand();
-                MySQLCmd.CommandText = "SELECT TOP 1 PlanningID,UserID,CreateTime,EffectTimeInterv FROM "
-                    + KJAZipClassName.GetFullTableName(EnumTableName.UserCannonPlanning)
-                    + " WHERE WKFaceID=@WKFaceID AND IsUsed='0' ORDER BY CreateTime DESC";
-                MySQLCmd.Parameters.AddWithValue("@WKFaceID", (object)strWKFaceID ?? "");
-                using (ConnectDB)
-                {
-                    ConnectDB.Open();
-                    SqlDataReader Reader = MySQLCmd.ExecuteReader();
-                    if (Reader.Read())
-                    {
-                        m_PlanningID = Convert.ToInt32(Reader["PlanningID"]);
-                        m_strUserID = Reader["UserID"].ToString();
-                        m_CreateTime = Convert.ToDateTime(Reader["CreateTime"]);
-                        m_EffectTimeInterv = Convert.ToInt32(Reader["EffectTimeInterv"]);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                m_PlanningID = -1;
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                DataRow Row = PlanTab.Rows[0];
+                m_PlanningID = Convert.ToInt32(Row["PlanningID"]);
+                m_strUserID = Row["UserID"].ToString();
+                m_CreateTime = Convert.ToDateTime(Row["CreateTime"]);
+                m_EffectTimeInterv = Convert.ToInt32(Row["EffectTimeInterv"]);
             }
         }
 

@@ -1,5 +1,5 @@
 using System;
-using System.Data.SqlClient;
+using System.Data;
 
 namespace IXVOTEC.MSRP.KJASystemInfo
 {
@@ -22,32 +22,17 @@ namespace IXVOTEC.MSRP.KJASystemInfo
 
         public KJACannonFlagParameterInfo(string strMineCode, string strGroupCode)
         {
-            try
+            DataTable ParaTab = KJAZipClassName.FunFillTable("SELECT TopPntFlag,StartFlagTimeInterv,StartFlagStrength,EndFlagStrength,EndFlagTimeInterv FROM "
+                + KJAZipClassName.GetFullTableName(EnumTableName.CannonFlagParameter) + " WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
+                "@MineCode", strMineCode, "@GroupCode", strGroupCode);
+            if (ParaTab != null && ParaTab.Rows.Count > 0)
             {
-                SqlConnection ConnectDB = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
-                SqlCommand MySQLCmd = ConnectDB.CreateCommand();
-                MySQLCmd.CommandText = "SELECT TopPntFlag,StartFlagTimeInterv,StartFlagStrength,EndFlagStrength,EndFlagTimeInterv FROM "
-                    + KJAZipClassName.GetFullTableName(EnumTableName.CannonFlagParameter)
-                    + " WHERE MineCode=@MineCode AND GroupCode=@GroupCode";
-                MySQLCmd.Parameters.AddWithValue("@MineCode", (object)strMineCode ?? "");
-                MySQLCmd.Parameters.AddWithValue("@GroupCode", (object)strGroupCode ?? "");
-                using (ConnectDB)
-                {
-                    ConnectDB.Open();
-                    SqlDataReader Reader = MySQLCmd.ExecuteReader();
-                    if (Reader.Read())
-                    {
-                        m_TopPntFlag = Convert.ToSingle(Reader["TopPntFlag"]);
-                        m_StartFlagTimeInterv = Convert.ToDouble(Reader["StartFlagTimeInterv"]);
-                        m_StartFlagStrength = Convert.ToSingle(Reader["StartFlagStrength"]);
-                        m_EndFlagStrength = Convert.ToSingle(Reader["EndFlagStrength"]);
-                        m_EndFlagTimeInterv = Convert.ToDouble(Reader["EndFlagTimeInterv"]);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                DataRow Row = ParaTab.Rows[0];
+                m_TopPntFlag = Convert.ToSingle(Row["TopPntFlag"]);
+                m_StartFlagTimeInterv = Convert.ToDouble(Row["StartFlagTimeInterv"]);
+                m_StartFlagStrength = Convert.ToSingle(Row["StartFlagStrength"]);
+                m_EndFlagStrength = Convert.ToSingle(Row["EndFlagStrength"]);
+                m_EndFlagTimeInterv = Convert.ToDouble(Row["EndFlagTimeInterv"]);
             }
         }
 

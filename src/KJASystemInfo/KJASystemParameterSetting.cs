@@ -1,5 +1,5 @@
 using System;
-using System.Data.SqlClient;
+using System.Data;
 
 namespace IXVOTEC.MSRP.KJASystemInfo
 {
@@ -16,32 +16,17 @@ namespace IXVOTEC.MSRP.KJASystemInfo
 
         public KJASystemParameterSetting(string strMineCode, string strGroupCode)
         {
-            try
+            DataTable ParaTab = KJAZipClassName.FunFillTable("SELECT CheckInterv,CheckTime,RealDataInterv,SampleInterv,KJType FROM "
+                + KJAZipClassName.GetFullTableName(EnumTableName.SystemParameter) + " WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
+                "@MineCode", strMineCode, "@GroupCode", strGroupCode);
+            if (ParaTab != null && ParaTab.Rows.Count > 0)
             {
-                SqlConnection ConnectDB = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
-                SqlCommand MySQLCmd = ConnectDB.CreateCommand();
-                MySQLCmd.CommandText = "SELECT CheckInterv,CheckTime,RealDataInterv,SampleInterv,KJType FROM "
-                    + KJAZipClassName.GetFullTableName(EnumTableName.SystemParameter)
-                    + " WHERE MineCode=@MineCode AND GroupCode=@GroupCode";
-                MySQLCmd.Parameters.AddWithValue("@MineCode", (object)strMineCode ?? "");
-                MySQLCmd.Parameters.AddWithValue("@GroupCode", (object)strGroupCode ?? "");
-                using (ConnectDB)
-                {
-                    ConnectDB.Open();
-                    SqlDataReader Reader = MySQLCmd.ExecuteReader();
-                    if (Reader.Read())
-                    {
-                        m_CheckInterv = Convert.ToInt32(Reader["CheckInterv"]);
-                        m_strCheckTime = Reader["CheckTime"].ToString().Trim();
-                        m_RealDataInterv = Convert.ToInt32(Reader["RealDataInterv"]);
-                        m_SampleInterv = Convert.ToInt32(Reader["SampleInterv"]);
-                        m_KJType = Convert.ToInt32(Reader["KJType"]);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                DataRow Row = ParaTab.Rows[0];
+                m_CheckInterv = Convert.ToInt32(Row["CheckInterv"]);
+                m_strCheckTime = Row["CheckTime"].ToString().Trim();
+                m_RealDataInterv = Convert.ToInt32(Row["RealDataInterv"]);
+                m_SampleInterv = Convert.ToInt32(Row["SampleInterv"]);
+                m_KJType = Convert.ToInt32(Row["KJType"]);
             }
         }
 

@@ -225,18 +225,23 @@ namespace IXVOTEC.MSRP.KJASystemInfo
         }
 
         /// <summary>
-        /// 读取一个查询的结果表，失败时记录并返回null
+        /// 读取一个查询的结果表（参数按名称、值依次给出），失败时记录并返回null
         /// </summary>
-        private static DataTable FunFillTable(string strSql)
+        public static DataTable FunFillTable(string strSql, params object[] NameValues)
         {
             try
             {
                 SqlConnection ConnectDB = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
+                SqlDataAdapter MyDataAdapter = new SqlDataAdapter(strSql, ConnectDB);
+                for (int i = 0; i < NameValues.Length; i += 2)
+                {
+                    MyDataAdapter.SelectCommand.Parameters.AddWithValue((string)NameValues[i], NameValues[i + 1] ?? "");
+                }
                 DataSet MyDataSet = new DataSet();
                 using (ConnectDB)
                 {
                     ConnectDB.Open();
-                    new SqlDataAdapter(strSql, ConnectDB).Fill(MyDataSet, "Table");
+                    MyDataAdapter.Fill(MyDataSet, "Table");
                 }
                 return MyDataSet.Tables["Table"];
             }

@@ -48,12 +48,9 @@ namespace KJADataServer.Tests
         private void FunSample(KJFeeder pFeeder)
         {
             m_MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
-            m_MineLevlInfo.On_KJARealDataReleasetEvent += pFeeder.OnRelease;
             m_MineLevlInfo.HANDLER_CannonStarted += (Sensor, Time, Value, Plan) => m_Events.Add("start " + Sensor.GetSensorCode + " " + Time.ToString("HH:mm:ss") + " plan " + Plan.ProPlanningID);
             m_MineLevlInfo.HANDLER_CannonEnded += (Sensor, Time) => m_Events.Add("end " + Sensor + " " + Time.ToString("HH:mm:ss"));
-            pFeeder.Run(() => m_MineLevlInfo.FunStartSampling(KJSystemDBType.KJSQLSERVER));
-            Thread.Sleep(50);
-            m_MineLevlInfo.FunStopSampling();
+            pFeeder.Sample(m_MineLevlInfo);
         }
 
         private string FunTime(int Second)

@@ -24,11 +24,7 @@ namespace KJADataServer.Tests
         {
             KJATestDB.ResetGroup(100, 2, 1);
             KJFeeder Feeder = new KJFeeder().Add("001A01", "0.30", m_Now, "001A02", "0.20", m_Now, "001D01", "开", m_Now);
-            KJAMineLevlInfo MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
-            MineLevlInfo.On_KJARealDataReleasetEvent += Feeder.OnRelease;
-            Feeder.Run(() => MineLevlInfo.FunStartSampling(KJSystemDBType.KJSQLSERVER));
-            Thread.Sleep(50);
-            MineLevlInfo.FunStopSampling();
+            Feeder.Sample(new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode));
             return Feeder.Published[0];
         }
 

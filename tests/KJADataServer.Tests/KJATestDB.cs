@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading;
+using IXVOTEC.MSRP.KJACommon;
+using IXVOTEC.MSRP.KJADataSampling;
 using IXVOTEC.MSRP.KJASystemInfo;
 
 namespace KJADataServer.Tests
@@ -142,13 +144,18 @@ namespace KJADataServer.Tests
         }
 
         /// <summary>
-        /// Writes the first batch, then waits until every batch has been sampled once.
+        /// Subscribes, writes the first batch, samples until every batch has been sampled once,
+        /// then stops sampling.
         /// </summary>
-        public void Run(Func<bool> StartSampling)
+        public void Sample(KJAMineLevlInfo MineLevlInfo)
         {
+            MineLevlInfo.On_KJARealDataReleasetEvent += OnRelease;
             WriteNext();
-            Assert(StartSampling(), "FunStartSampling returned false");
+            Assert(MineLevlInfo.FunStartSampling(KJSystemDBType.KJSQLSERVER), "FunStartSampling returned false");
             Assert(m_Done.WaitOne(TimeSpan.FromSeconds(20 + m_Batches.Count * 2)), "sampling stopped after " + m_Count + " ticks");
+            // the tick re-arms its timer just after publishing
+            Thread.Sleep(50);
+            MineLevlInfo.FunStopSampling();
         }
 
         private static void Assert(bool Condition, string strMessage)

@@ -21,10 +21,7 @@ namespace KJADataServer.Tests
         private KJAMineLevlInfo FunSample(KJFeeder pFeeder)
         {
             KJAMineLevlInfo MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
-            MineLevlInfo.On_KJARealDataReleasetEvent += pFeeder.OnRelease;
-            pFeeder.Run(() => MineLevlInfo.FunStartSampling(KJSystemDBType.KJSQLSERVER));
-            Thread.Sleep(50);
-            MineLevlInfo.FunStopSampling();
+            pFeeder.Sample(MineLevlInfo);
             return MineLevlInfo;
         }
 
