@@ -342,9 +342,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         // 没有保存记录时只写入保存日志
                         if (SensorMove.ProIsSaveInfoNull)
                         {
-                            // A sensor with no log row gets only a log row this time. The move and
-                            // delete texts still hold the previous sensor's statements, so those
-                            // are appended again.
+                            // A sensor with no log row gets only a log row this time, carried in the
+                            // move batch; it adds no delete and no second log statement.
+                            strDeleteSql = "";
+                            strInsertLogSql = "";
                             strMoveSql = "INSERT INTO " +
                                 KJAZipClassName.GetFullTableName(EnumTableName.Sys_ReadNormalDataLog, strMineCode, strGroupCode) +
                                 "(SensorCode,SaveTime) VALUES('" + 
@@ -397,9 +398,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         if (strMoveAllSql == "") strMoveAllSql = strMoveSql;
                         else strMoveAllSql = strMoveAllSql + ";" + strMoveSql;
                         if (strDeleteAllSql == "") strDeleteAllSql = strDeleteSql;
-                        else strDeleteAllSql = strDeleteAllSql + ";" + strDeleteSql;
+                        else if (strDeleteSql != "") strDeleteAllSql = strDeleteAllSql + ";" + strDeleteSql;
                         if (strInsertLogAllSql == "") strInsertLogAllSql = strInsertLogSql;
-                        else strInsertLogAllSql = strInsertLogAllSql + ";" + strInsertLogSql;
+                        else if (strInsertLogSql != "") strInsertLogAllSql = strInsertLogAllSql + ";" + strInsertLogSql;
                     }
                     catch
                     {

@@ -63,11 +63,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 else break;
             }
             m_DataList.Add(pKJAPoint);
-            // This incremental mean is only valid if m_pTotalAvg already averaged exactly the
-            // remaining points. After seeding or trimming it does not, so the result drifts from
-            // the true mean. Example: the old average is 10 over 4 points, one point is trimmed
-            // and 16 is added. This gives (10*3+16)/4 = 11.5, whatever the trimmed value was.
-            m_pTotalAvg = (m_pTotalAvg * (m_DataList.Count - 1) + pDateValue) / m_DataList.Count;
+            // 均值取窗口内全部点（含从数据库装入的点）
+            m_pTotalAvg = 0;
+            foreach (IKJAPoint tempAvgPoint in m_DataList)
+            {
+                m_pTotalAvg += tempAvgPoint.ProSensorValue;
+            }
+            m_pTotalAvg = m_pTotalAvg / m_DataList.Count;
             m_pInitKJAPoint = (IKJAPoint)m_DataList[0];
             
         }

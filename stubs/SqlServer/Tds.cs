@@ -1,3 +1,5 @@
+// Part of the SQL Server stand-in (stubs/SqlServer), not part of the product: the TDS packet
+// reading and writing that Program.cs uses.
 using System;
 using System.IO;
 using System.Numerics;

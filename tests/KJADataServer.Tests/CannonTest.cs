@@ -12,6 +12,7 @@ namespace KJADataServer.Tests
     /// Blasts on the detection channel 001A02 of the active face F1101 (fan switch 001D01 on), with
     /// the seed flag parameters: TopPntFlag 0.5, 240 s and 1.3 to start, 1.2 and 120 s to end.
     /// </summary>
+    [Collection("KJA database")]
     public class CannonTest
     {
         private const string m_Face = "F1101";

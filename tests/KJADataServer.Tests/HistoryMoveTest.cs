@@ -13,6 +13,7 @@ namespace KJADataServer.Tests
     /// <summary>
     /// FunStartMoveInterv (CheckDataPlan) and SaveSensorInfoToHistoryTable, with RealDataInterv 7 days.
     /// </summary>
+    [Collection("KJA database")]
     public class HistoryMoveTest
     {
         private readonly DateTime m_Now = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
@@ -75,7 +76,7 @@ namespace KJADataServer.Tests
             // saved two hours ago: left alone
             FunAddRecent("001A02", m_Now.AddDays(-10));
             FunAddLog("001A02", m_Now.AddHours(-2));
-            // 001D01 has no log row: it only gets one
+            // 001D01 has no log row: it only gets one, and 001A01's statements do not run again for it
             FunRunCheckPlanOnce();
 
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A01HistoryData"));
@@ -83,7 +84,7 @@ namespace KJADataServer.Tests
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A01RecentData"));
             Assert.Equal(0, FunCount("SELECT * FROM dbo.G01M01001A02HistoryData"));
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A02RecentData"));
-            Assert.NotEqual(0, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A01' AND SaveTime>'" + m_Now.ToString("yyyy-MM-dd HH:mm:ss") + "'"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A01' AND SaveTime>'" + m_Now.ToString("yyyy-MM-dd HH:mm:ss") + "'"));
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A02'"));
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001D01'"));
         }

@@ -79,6 +79,23 @@ namespace KJADataServer.Tests
     }
 
     /// <summary>
+    /// The test classes that reset the group share this fixture: when they have run, it resets the
+    /// group once more with the SystemParameter values found before them, so the start finds its
+    /// database as loaded.
+    /// </summary>
+    [Xunit.CollectionDefinition("KJA database")]
+    public class KJADatabaseCollection : Xunit.ICollectionFixture<KJADatabaseCollection>, IDisposable
+    {
+        private readonly DataRow m_SavedParameter = KJATestDB.Query("SELECT SampleInterv,KJType,CheckInterv FROM dbo.SystemParameter WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
+            "@MineCode", KJATestDB.MineCode, "@GroupCode", KJATestDB.GroupCode).Rows[0];
+
+        public void Dispose()
+        {
+            KJATestDB.ResetGroup((int)m_SavedParameter[0], (int)m_SavedParameter[1], (int)m_SavedParameter[2]);
+        }
+    }
+
+    /// <summary>
     /// Subscribed to On_KJARealDataReleasetEvent: records each published table and, inside the
     /// tick (so before the next one), writes the next batch of KJ readings.
     /// </summary>

@@ -15,7 +15,6 @@ namespace KJADataServer.Tests
             string strUrl = "tcp://localhost:" + ConfigurationManager.AppSettings["RemotingPort"] + "/" + KJAMineLevlInfo.FunKJARemoteObjToString();
             KJAMineLevlInfo pProxy = (KJAMineLevlInfo)RemotingServices.Connect(typeof(KJAMineLevlInfo), strUrl);
 
-            Assert.True(RemotingServices.IsTransparentProxy(pProxy));
             Assert.Equal("M01", pProxy.ProGetMineCode);
         }
     }

@@ -14,6 +14,7 @@ namespace KJADataServer.Tests
     /// <summary>
     /// FunStartSampling: KJ readings in, sensor objects, RealData, RecentData/OperLog and Kv out.
     /// </summary>
+    [Collection("KJA database")]
     public class SamplingTest
     {
         private readonly DateTime m_BaseTime = DateTime.Now.Date.AddHours(DateTime.Now.Hour).AddHours(-1);
@@ -71,16 +72,24 @@ namespace KJADataServer.Tests
         }
 
         [Fact]
-        public void KvIsComputedAndWritten()
+        public void KvAfterARestartIsTheKvOfTheStoredHourAndTheNewReading()
         {
             KJATestDB.ResetGroup(100, 2, 1);
             // 001A01 is bound to face F1101, whose fan switch 001D01 must run for Kv to be computed
-            KJFeeder Feeder = new KJFeeder().Add("001D01", "开", m_BaseTime).AddSeries("001A01", m_BaseTime, 10, 0.30, 0.30, 0.40, 0.50);
+            FunSample(new KJFeeder().Add("001A01", "0.30", m_BaseTime, "001D01", "开", m_BaseTime));
+            float[] Values = { 0.30f, 0.50f, 0.70f, 0.40f };
+            for (int i = 0; i < 3; i++)
+            {
+                KJATestDB.Execute("INSERT INTO dbo.G01M01001A01RecentData (SensorCode,DataValue,RecTime) VALUES ('001A01',@DataValue,@RecTime)",
+                    "@DataValue", Values[i], "@RecTime", m_BaseTime.AddMinutes(20 + i * 10));
+            }
+            // a new KJAMineLevlInfo, as after a restart, seeds its Kv window from the recent table
+            KJFeeder Feeder = new KJFeeder().Add("001A01", "0.40", m_BaseTime.AddMinutes(55), "001D01", "开", m_BaseTime.AddMinutes(55));
             FunSample(Feeder);
 
-            // The window seeds from the stored readings of the last hour, then adds each new one.
-            double Kv = ((KJSensorValueInfo)Feeder.Published[Feeder.Published.Count - 1]["001A01"]).ProKV;
-            Assert.True(Kv > 0, "Kv " + Kv);
+            double Mean = Values.Average();
+            double Kv = Math.Sqrt(Values.Sum(Value => (Value - Mean) * (Value - Mean)) / (Values.Length - 1)) / Mean;
+            Assert.Equal(Kv, ((KJSensorValueInfo)Feeder.Published[0]["001A01"]).ProKV, 2);
             DataTable RealData = KJATestDB.Query("SELECT KvValue FROM dbo.G01M01RealData WHERE SensorCode='001A01'");
             Assert.Equal(Kv, Convert.ToDouble(RealData.Rows[0][0]), 2);
         }

@@ -10,6 +10,7 @@ namespace KJADataServer.Tests
     /// <summary>
     /// FunReNewSensorIndex, FunReNewSaveLogTab and the sensor settings list from the index.
     /// </summary>
+    [Collection("KJA database")]
     public class SensorIndexTest
     {
         [Fact]
