@@ -84,8 +84,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             string strSelCustom = "SELECT * FROM " + KJAZipClassName.GetFullTableName(EnumTableName.WKWaterVaporFactor) +
                 " WHERE " + "MineCode=@MineCode AND GroupCode=@GroupCode";
 
-            // Every error is swallowed, so a failed load looks the same as a load with no
-            // parameter row.
+            // An error is logged; the limits then keep what was read before it (0 when nothing).
             try
             {
                 using (myConn)
@@ -104,8 +103,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     while (reader.Read())
                     {
                         // The double-then-float cast requires the columns to be SQL float; a real
-                        // or decimal column throws here, and the empty catch then leaves the
-                        // limits partly set.
+                        // or decimal column throws here, and the error is logged.
                         m_WavPeakRatioMax = (float)(double)reader["PeakRatioMax"];
                         m_WavPeakRatioMin = (float)(double)reader["PeakRatioMin"];
                         m_WavWidthRatioMax = (float)(double)reader["WavWidthRatioMax"];
@@ -116,8 +114,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取喷雾因子参数出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
             }
         }
 
@@ -151,9 +150,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 return myTable;
 
             }
-            catch
+            catch (Exception ex)
             {
                 // Callers must accept null here; FunIsSensorInActiveWorkSpace checks for it.
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取工作面传感器绑定关系出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
         }
@@ -202,10 +202,11 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 return myWKFaceCol;
 
             }
-            catch
+            catch (Exception ex)
             {
-                // On failure the partly filled list is returned instead of null, so
-                // ProGetActiveWKFaceCol is never null.
+                // On failure the error is logged and the partly filled list is returned instead
+                // of null, so ProGetActiveWKFaceCol is never null.
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取活动工作面出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return myWKFaceCol;
             }
         }

@@ -159,7 +159,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
     /// <summary>
     /// Reads the stored readings strictly between start and end that equal the maximum. If several
     /// rows tie, the last row read wins. If there are none, an empty KJAPoint is returned, and null
-    /// is returned on error.
+    /// is returned on error, which is logged.
     /// </summary>
     public IKJAPoint FunGetMaxValueInCannon()
     {
@@ -189,8 +189,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             return pExistMaxPnt;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取放炮峰值出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
             return null;
         }
     }
@@ -209,15 +210,15 @@ namespace IXVOTEC.MSRP.KJADataSampling
     }
 
     /// <summary>
-    /// 保存放炮信息到数据库中
+    /// 保存放炮信息到数据库中，保存失败返回false
     /// </summary>
-    public void FunSaveCannonInfoToDB()
+    public bool FunSaveCannonInfoToDB()
     {
-        // Without both end points nothing is written. Every database error is swallowed, so the
-        // caller cannot tell whether the row was saved.
+        // Without both end points nothing is written. A database error (or a missing peak) is
+        // logged and false is returned.
         if (m_CannonStartPnt == null || m_CannonEndPnt == null)
         {
-            return;
+            return false;
         }
         try
         {
@@ -255,10 +256,12 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 com.ExecuteNonQuery();
                 Connection.Close();
             }
-
+            return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "保存放炮信息出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+            return false;
         }
     }
 

@@ -273,9 +273,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 m_SamplingTimer = new System.Timers.Timer(m_KJASysInfo.GetSampleInterv);
                 m_SamplingTimer.Elapsed += new ElapsedEventHandler(SamplingKJDataHandler);
 
-                // AutoReset keeps Elapsed firing on thread-pool threads; the handler disables and
-                // re-enables the timer around each run.
-                m_SamplingTimer.AutoReset = true;
+                // Elapsed fires once per Start on a thread-pool thread, and the handler re-arms the
+                // timer when its run ends, so runs never overlap.
+                m_SamplingTimer.AutoReset = false;
                 m_SamplingTimer.Start();
                 m_IsSampleStart = true;
                 MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
@@ -383,7 +383,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
         {
             // Runs on a thread-pool thread in a fixed order: read, recalculate, save, then
             // publish. The timer is re-armed only after publishing, so the next run starts a full
-            // interval after this one ends.
+            // interval after this one ends, and not at all if sampling was paused or stopped
+            // during this run.
             try
             {
                 // The constructor reloads the sensor index table shared by all
@@ -454,18 +455,19 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         {
                             m_DataBroad.FunReleaseKJARealData(m_KJASensorInfoTab);
                         }
-                m_SamplingTimer.Start();
+                if (m_IsSampleStart)
+                    m_SamplingTimer.Start();
             }
             catch (Exception ex)
             {
                 // Any error is logged and the timer restarts, so one failed run does not end
-                // sampling. If the error came before the timer was disabled, Stop and Start only
-                // reset its countdown.
+                // sampling, unless sampling was paused or stopped meanwhile.
                 MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
                     "在采样过程中出现错误，采样进行重启:"+ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
 
                 m_SamplingTimer.Stop();
-                m_SamplingTimer.Start();
+                if (m_IsSampleStart)
+                    m_SamplingTimer.Start();
             }
 
         }
@@ -478,8 +480,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
             KJASystemParameterSetting pSysParaInfo, SortedList<string, string> pSensorUnitList)
         {
             // Reads from the central database, not the monitoring system, and keeps only rows
-            // whose SensorCode is in the sensor index. Any failure outside the row loop returns
-            // null without logging.
+            // whose SensorCode is in the sensor index. Any failure outside the row loop is logged
+            // and returns null.
             try
             {
                 SqlConnection SQLServerconn = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
@@ -518,9 +520,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
                             pSysParaInfo); 
                         SensorValueInfo.RecTimeValue = ConRow["RecTime"].ToString();
                         // DataValue must come back as a double. DBNull or another numeric type
-                        // fails the cast, and the row is skipped by the catch below.
+                        // fails the cast, and the row is skipped by the catch below. Color may be
+                        // a bit or an integer column.
                         SensorValueInfo.RealDataValue = (float)((double)ConRow["DataValue"]);
-                        SensorValueInfo.ColorValue = (ConRow["Color"].ToString() == "1") && (bool)ConRow["Color"];
+                        SensorValueInfo.ColorValue = Convert.ToBoolean(ConRow["Color"]);
                         // Loaded sensors always start with Perp 1 and Flag true.
                         SensorValueInfo.PrepValue = 1;
                         SensorValueInfo.FlagValue = true;
@@ -559,6 +562,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null,
+                    "加载KJA传感器实时值出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
         }

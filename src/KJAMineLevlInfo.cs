@@ -140,6 +140,11 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
                 if (HANDLER_CannonEnded != null)
                 {
+                    // The sensor code and time are read before the loop, so a value that can't be
+                    // read is logged below and unsubscribes nobody.
+                    string tStrTime = ((KJSensorValueInfo)pKJSensorValueInfo).RecTimeValue;
+                    string tStrSensorCode = ((KJSensorValueInfo)pKJSensorValueInfo).GetSensorCode;
+                    DateTime tEndTime = Convert.ToDateTime(tStrTime);
                     // Each subscriber is invoked on its own, so that a client that throws (for
                     // example one that has disconnected) does not stop the others from receiving
                     // the event.
@@ -148,8 +153,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         try
                         {
                             dae = (EVENT_ServerToClientSensorCannonEnded)d;
-                            string tStrTime = ((KJSensorValueInfo)pKJSensorValueInfo).RecTimeValue;
-                            dae(((KJSensorValueInfo)pKJSensorValueInfo).GetSensorCode, Convert.ToDateTime(tStrTime));
+                            dae(tStrSensorCode, tEndTime);
                         }
                         catch
                         {
@@ -386,7 +390,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch (Exception err)
             {
                 MSRPDiagnostics.Instance.LoginEvent(this, "在客户端取消放炮中:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
-                this.m_DataSamplingObj.ContinueSampling();
+                // 采样未启动时没有采样对象，无需恢复
+                if (this.m_DataSamplingObj != null)
+                    this.m_DataSamplingObj.ContinueSampling();
             }
         }
 
@@ -411,7 +417,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch (Exception err)
             {
                 MSRPDiagnostics.Instance.LoginEvent(this, "在客户端确认放炮中:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
-                this.m_DataSamplingObj.ContinueSampling();
+                // 采样未启动时没有采样对象，无需恢复
+                if (this.m_DataSamplingObj != null)
+                    this.m_DataSamplingObj.ContinueSampling();
             }
         }
 

@@ -157,8 +157,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
 										m_WavPeakCaculateInfo[sensorCode]=WavPeakCaculateObj;
 									}
 								}
-								catch
-								{}
+								catch (Exception ex)
+								{
+									MSRPDiagnostics.Instance.LoginEvent(this,"在计算波峰波谷比中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+								}
 								#endregion
 
 							}
@@ -190,16 +192,16 @@ namespace IXVOTEC.MSRP.KJADataSampling
 								}
 								this.m_KvColInfo[sensorCode]=KvCalcObj;
 							}
-							catch
-							{}
+							catch (Exception ex)
+							{
+								MSRPDiagnostics.Instance.LoginEvent(this,"在计算Kv中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+							}
 							#endregion
 							//放入实时值哈希表
 							SensorValueCol[sensorCode]=SensorValueInfo;
 							//值转换
-							value=Convert.ToSingle(SensorValueInfo.ProKV.ToString());
-							// Falls back to 0 if the Kv text does not parse. A non-numeric string
-							// would already have thrown in Convert.ToSingle, so that case is
-							// caught by the row handler instead.
+							value=0;
+							// Falls back to 0 if the Kv text does not parse.
 							if(!KJAZipClassName.IsNumeric(SensorValueInfo.ProKV.ToString(),ref value))
 								value=0;
 							strSql="UPDATE "+KJAZipClassName.GetFullTableName(EnumTableName.Recent,strMineCode,strGroupCode)+" SET DataValue="+SensorValueInfo.RealDataValue
@@ -518,8 +520,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
 				return true;
 			}
-			catch(Exception )
+			catch(Exception ex)
 			{
+				MSRPDiagnostics.Instance.LoginEvent(this,"在创建传感器表中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 				return false;
 			}
 		}

@@ -176,9 +176,12 @@ namespace IXVOTEC.MSRP.KJADataSampling
                             
                             this.m_ServerMessagePath.FunSetCannonStart(this.m_KJSensorValueInfo, FirstCannonPnt.ProDataTimeValue, newPoint.ProSensorValue, aUserPlanning);
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            // 放炮开始没有上报时不再跟踪本次放炮，重新判断开始
+                            MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在放炮开始处理中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                            this.m_SensorValueCol.Clear();
+                            this.m_IsCannonStart = false;
                         }
                     }
                     // The starting point has already been buffered, so end detection begins with
@@ -189,12 +192,14 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 {
                     // The cancel check runs before end detection, so a cancelled blast is never
                     // saved and m_LastCannonInfo keeps the earlier blast. The buffer is not
-                    // cleared here.
+                    // cleared here; the pending end point is, so the next blast's end is timed
+                    // from its own points.
                     if (this.m_IsCannonCancel)
                     {
                         this.m_IsCannonStart = false;
                         this.m_IsCannonEnd =false;
                         this.m_IsCannonCancel = false;
+                        this.m_TempCannonEndPnt = null;
                         this.m_ServerMessagePath.FunSetCannonEnd((KJSensorValueInfo)this.m_KJSensorValueInfo, null);
                         return false;
                     }
@@ -204,6 +209,12 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
                 }
 
+                // A reading whose time is already buffered (the KJ value was not renewed since
+                // the last sample) is skipped, as FunIsCannonStart skips it before the start.
+                if (m_SensorValueCol.ContainsKey(newPoint.ProDataTimeValue))
+                {
+                    return false;
+                }
                 m_IsCannonEnd = FunIsCannonEnd(newPoint,m_SensorValueCol);
                 
                 if (!m_IsCannonEnd)
@@ -276,13 +287,20 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 
 
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure resets to idle. The buffered points are lost, but m_LastCannonInfo
+                // Any failure is logged and resets to idle. A blast in progress is reported as
+                // ended without being saved; the buffered points are lost, but m_LastCannonInfo
                 // is kept.
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在放炮计算中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                if (this.m_IsCannonStart)
+                {
+                    this.m_ServerMessagePath.FunSetCannonEnd(this.m_KJSensorValueInfo, null);
+                }
                 this.m_SensorValueCol.Clear();
                 this.m_IsCannonStart = false;
                 this.m_IsCannonEnd = false;
+                this.m_TempCannonEndPnt = null;
                 return false;
             }
             
@@ -395,6 +413,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         /// </summary>
         private bool FunSaveWavePeakRatioInfo(KJACannonInfo NewCannnoInfo, KJACannonInfo OldCannonInfo, KJACannonCaculateParameter pParaInfo, ref float OutPeakRatio, ref float OutWidthRatio,out bool IsRatioOver)
         {
+            bool ISOver = true;
             try
             {
                 IsRatioOver = false;
@@ -414,7 +433,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 OldArea = OldCannonInfo.FunGetWavWidth();
                 float AreaRatio = (float)(NewArea / OldArea);
                 string strResult = "";
-                bool ISOver = false;
                
                 ISOver = this.FunCaculateRatio(NewCannnoInfo, OldCannonInfo, pParaInfo, ref OutPeakRatio, ref OutWidthRatio);
                 if (ISOver)
@@ -467,13 +485,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
-                // If a failure happens after FunCaculateRatio, the ratios it already computed are
-                // replaced with -1, and IsRatioOver becomes false.
-                OutPeakRatio = -1.0f;
-                OutWidthRatio = -1.0f;
-                IsRatioOver = false;
+                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在保存放炮比值中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                // A failure after FunCaculateRatio (saving the record) keeps the ratios it
+                // computed and their over-limit result; before it, the ratios stay as passed in
+                // and IsRatioOver is false.
+                IsRatioOver = !ISOver;
                 return false;
             }
 

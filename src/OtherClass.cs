@@ -140,10 +140,11 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     float pCurrentValue = pCurrentKJAPoint.ProSensorValue;
                     pTotalSquare += (pCurrentValue - m_pTotalAvg) * (pCurrentValue - m_pTotalAvg);
                 }
-                // Floating-point division does not throw, so one point gives NaN, and a zero mean
-                // gives infinity or NaN, not -1. The -1 only appears if something inside the loop
-                // throws.
+                // Floating-point division does not throw: one point or a zero mean gives NaN or
+                // infinity, which is the failure value -1 as well.
                 pkj = Math.Sqrt(pTotalSquare / (pCount - 1)) / m_pTotalAvg;
+                if (double.IsNaN(pkj) || double.IsInfinity(pkj))
+                    pkj = -1;
             }
             catch
             {

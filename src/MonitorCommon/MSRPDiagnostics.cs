@@ -112,10 +112,16 @@ namespace MonitorCommon
         {
             get
             {
-                // Created on first use.
+                // Created on first use, by one thread only.
                 if (_Instance == null)
                 {
-                    _Instance = new MSRPDiagnostics();
+                    lock (syncRoot)
+                    {
+                        if (_Instance == null)
+                        {
+                            _Instance = new MSRPDiagnostics();
+                        }
+                    }
                 }
                 return _Instance;
             }

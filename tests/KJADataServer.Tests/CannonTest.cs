@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Threading;
 using IXVOTEC.MSRP.KJACommon;
 using IXVOTEC.MSRP.KJADataSampling;
@@ -51,6 +52,15 @@ namespace KJADataServer.Tests
             m_MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
             m_MineLevlInfo.HANDLER_CannonStarted += (Sensor, Time, Value, Plan) => m_Events.Add("start " + Sensor.GetSensorCode + " " + Time.ToString("HH:mm:ss") + " plan " + Plan.ProPlanningID);
             m_MineLevlInfo.HANDLER_CannonEnded += (Sensor, Time) => m_Events.Add("end " + Sensor + " " + Time.ToString("HH:mm:ss"));
+            // an over-limit comparison, as the client sees it in the tick's data
+            m_MineLevlInfo.On_KJARealDataReleasetEvent += Table =>
+            {
+                KJSensorValueInfo Sensor = (KJSensorValueInfo)Table[m_Sensor];
+                if (Sensor != null && Sensor.ProIsOver)
+                {
+                    m_Events.Add("over " + Sensor.ProPeakRatio.ToString("0.##"));
+                }
+            };
             pFeeder.Sample(m_MineLevlInfo);
         }
 
@@ -62,7 +72,9 @@ namespace KJADataServer.Tests
         [Fact]
         public void ABlastIsSavedWithItsEventsAndThePlan()
         {
-            KJFeeder Feeder = FunAddBlast(FunNewFeeder(), 0, 1);
+            // the reading of 120 s is sampled twice, as when the KJ system has not renewed it
+            KJFeeder Feeder = FunNewFeeder().AddSeries(m_Sensor, m_BaseTime, 30, 0.20, 0.20, 0.30, 0.60, 1.00).Add()
+                .AddSeries(m_Sensor, m_BaseTime.AddSeconds(150), 30, 1.50, 0.80, 0.22, 0.22, 0.20, 0.20, 0.20);
             KJATestDB.Execute("INSERT INTO dbo.UserCannonPlanning (PlanningID,WKFaceID,UserID,CreateTime,EffectTimeInterv,IsUsed) VALUES (7,@Face,'U001',@CreateTime,8,0)",
                 "@Face", m_Face, "@CreateTime", m_BaseTime.AddHours(-1));
             FunSample(Feeder);
@@ -98,24 +110,43 @@ namespace KJADataServer.Tests
             Assert.Equal("2", Over.Rows[1]["GasStrengthRatio"]);
             Assert.Equal("指标超限", Over.Rows[1]["Result"]);
             Assert.Equal(m_Face, Over.Rows[1]["WKFaceNameID"]);
+            Assert.Equal(new[] { "over 2" }, m_Events.Where(Event => Event.StartsWith("over")));
+
+            // the over-limit result still reaches the client when its record can't be saved
+            m_Events.Clear();
+            Feeder = FunAddBlast(FunAddBlast(FunNewFeeder(), 0, 1), 600, 2);
+            KJATestDB.Execute("REVOKE INSERT ON dbo.KJADataOverInfo FROM kja");
+            try
+            {
+                FunSample(Feeder);
+            }
+            finally
+            {
+                KJATestDB.Execute("GRANT INSERT ON dbo.KJADataOverInfo TO kja");
+            }
+            Assert.Empty(KJATestDB.Query("SELECT * FROM dbo.KJADataOverInfo").Rows);
+            Assert.Equal(new[] { "over 2" }, m_Events.Where(Event => Event.StartsWith("over")));
         }
 
         [Fact]
         public void ACancelledBlastIsNotSaved()
         {
-            KJFeeder Feeder = FunAddBlast(FunNewFeeder(), 0, 1);
+            // cancelled at 240 s, when the fall to 0.22 at 210 s has started the end wait; the next
+            // blast's end is still timed from its own points
+            KJFeeder Feeder = FunAddBlast(FunAddBlast(FunNewFeeder(), 0, 1), 600, 1);
             Feeder.OnBatchWritten = Batch =>
             {
-                if (Batch == 7)
+                if (Batch == 10)
                 {
                     m_MineLevlInfo.FunCancelCurrentCannon(m_Face);
                 }
             };
             FunSample(Feeder);
 
-            Assert.Equal(2, m_Events.Count);
-            Assert.StartsWith("end 001A02 " + FunTime(150), m_Events[1]);
-            Assert.Empty(KJATestDB.Query("SELECT * FROM dbo.CannonInfo").Rows);
+            Assert.Equal(new[] { "start 001A02 " + FunTime(30) + " plan -1", "end 001A02 " + FunTime(240), "start 001A02 " + FunTime(630) + " plan -1", "end 001A02 " + FunTime(930) }, m_Events);
+            DataTable Cannon = KJATestDB.Query("SELECT StartTime FROM dbo.CannonInfo");
+            Assert.Single(Cannon.Rows);
+            Assert.Equal(m_BaseTime.AddSeconds(630), Convert.ToDateTime(Cannon.Rows[0][0]));
         }
 
         [Fact]
@@ -177,7 +208,12 @@ namespace KJADataServer.Tests
             Saved.ProCannonPlanStartTime = m_BaseTime;
             Saved.ProCannonLenth = 2.4f;
             Saved.ProConfirmUserID = "U001";
-            Saved.FunSaveCannonInfoToDB();
+            Assert.True(Saved.FunSaveCannonInfoToDB());
+            // without its peak a blast can't be saved, and the caller is told
+            KJACannonInfo NoPeak = new KJACannonInfo(m_Sensor, KJATestDB.MineCode, KJATestDB.GroupCode);
+            NoPeak.ProCannonEndPnt = new KJAPoint { ProDataTimeValue = m_BaseTime.AddMinutes(15) };
+            NoPeak.ProCannonStartPnt = new KJAPoint { ProDataTimeValue = m_BaseTime.AddMinutes(10) };
+            Assert.False(NoPeak.FunSaveCannonInfoToDB());
 
             KJACannonInfo Read = KJACannonInfo.FunGetCannonInfoByDB();
             Assert.Equal(m_BaseTime.AddMinutes(5), Read.ProCannonEndPnt.ProDataTimeValue);
@@ -198,6 +234,17 @@ namespace KJADataServer.Tests
             Assert.Null(ParaInfo.FunIsSensorInActiveWorkSpace("001A01"));
             Assert.Equal(1.5f, ParaInfo.ProWavPeakRatioMaxValue);
             Assert.Equal(0.5f, ParaInfo.ProGetCannonFlagInfo.ProTopPntFlag);
+
+            // a limit column of another type than float is an error that is logged
+            KJATestDB.Execute("ALTER TABLE dbo.WKWaterVaporFactor ALTER COLUMN PeakRatioMax TYPE real");
+            try
+            {
+                Assert.Contains("获取喷雾因子参数出错", KJATestDB.LogWrittenDuring(() => new KJACannonCaculateParameter(KJATestDB.MineCode, KJATestDB.GroupCode)));
+            }
+            finally
+            {
+                KJATestDB.Execute("ALTER TABLE dbo.WKWaterVaporFactor ALTER COLUMN PeakRatioMax TYPE float");
+            }
         }
     }
 }

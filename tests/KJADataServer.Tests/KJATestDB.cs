@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using IXVOTEC.MSRP.KJACommon;
 using IXVOTEC.MSRP.KJADataSampling;
@@ -50,9 +52,10 @@ namespace KJADataServer.Tests
 
         /// <summary>
         /// Empties the group's tables, the blast tables and the KJ readings, drops the sensor tables
-        /// and sets the system parameters the test runs with.
+        /// and sets the system parameters the test runs with. CheckTime defaults to an hour twelve
+        /// hours away, so the plan's tick takes the per-sensor move.
         /// </summary>
-        public static void ResetGroup(int SampleInterv, int KJType, int CheckInterv)
+        public static void ResetGroup(int SampleInterv, int KJType, int CheckInterv, string CheckTime = null)
         {
             DataTable SensorTables = Query("SELECT table_name FROM information_schema.tables WHERE table_schema='dbo' AND table_name LIKE 'g01m01%' "
                 + "AND table_name NOT IN ('g01m01sensorindex','g01m01realdata','g01m01readnormaldatalog')");
@@ -64,8 +67,22 @@ namespace KJADataServer.Tests
                 + "DELETE FROM dbo.CannonInfo;DELETE FROM dbo.CannonInfoTemp;DELETE FROM dbo.KJADataOverInfo;"
                 + "DELETE FROM dbo.UserCannonPlanning;DELETE FROM kj.RealTimeData");
             Execute("UPDATE kj.G01M01SensorDefine SET Address='1-1' WHERE Point='001A01'");
-            Execute("UPDATE dbo.SystemParameter SET SampleInterv=@SampleInterv,KJType=@KJType,CheckInterv=@CheckInterv WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
-                "@SampleInterv", SampleInterv, "@KJType", KJType, "@CheckInterv", CheckInterv, "@MineCode", MineCode, "@GroupCode", GroupCode);
+            Execute("UPDATE dbo.SystemParameter SET SampleInterv=@SampleInterv,KJType=@KJType,CheckInterv=@CheckInterv,CheckTime=@CheckTime WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
+                "@SampleInterv", SampleInterv, "@KJType", KJType, "@CheckInterv", CheckInterv,
+                "@CheckTime", CheckTime ?? ((DateTime.Now.Hour + 12) % 24).ToString(), "@MineCode", MineCode, "@GroupCode", GroupCode);
+        }
+
+        /// <summary>
+        /// The text of the event log entries written while the action runs (MONO_EVENTLOG_TYPE=local:folder,
+        /// as the README's test command sets it).
+        /// </summary>
+        public static string LogWrittenDuring(Action pAction)
+        {
+            string strLogFolder = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), MonitorCommon.MSRPDiagnostics.MSRPEventLogName);
+            Func<string, int> EntryNumber = strFile => int.Parse(Path.GetFileNameWithoutExtension(strFile));
+            int LastEntry = Directory.Exists(strLogFolder) ? Directory.GetFiles(strLogFolder).Select(EntryNumber).DefaultIfEmpty(0).Max() : 0;
+            pAction();
+            return string.Join("\n", Directory.GetFiles(strLogFolder).Where(strFile => EntryNumber(strFile) > LastEntry).Select(File.ReadAllText));
         }
 
         /// <summary>
@@ -86,12 +103,12 @@ namespace KJADataServer.Tests
     [Xunit.CollectionDefinition("KJA database")]
     public class KJADatabaseCollection : Xunit.ICollectionFixture<KJADatabaseCollection>, IDisposable
     {
-        private readonly DataRow m_SavedParameter = KJATestDB.Query("SELECT SampleInterv,KJType,CheckInterv FROM dbo.SystemParameter WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
+        private readonly DataRow m_SavedParameter = KJATestDB.Query("SELECT SampleInterv,KJType,CheckInterv,CheckTime FROM dbo.SystemParameter WHERE MineCode=@MineCode AND GroupCode=@GroupCode",
             "@MineCode", KJATestDB.MineCode, "@GroupCode", KJATestDB.GroupCode).Rows[0];
 
         public void Dispose()
         {
-            KJATestDB.ResetGroup((int)m_SavedParameter[0], (int)m_SavedParameter[1], (int)m_SavedParameter[2]);
+            KJATestDB.ResetGroup((int)m_SavedParameter[0], (int)m_SavedParameter[1], (int)m_SavedParameter[2], m_SavedParameter[3].ToString());
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using IXVOTEC.MSRP.KJACommon;
@@ -83,7 +82,9 @@ namespace KJADataServer.Tests
                 KJATestDB.Execute("INSERT INTO dbo.G01M01001A01RecentData (SensorCode,DataValue,RecTime) VALUES ('001A01',@DataValue,@RecTime)",
                     "@DataValue", Values[i], "@RecTime", m_BaseTime.AddMinutes(20 + i * 10));
             }
-            // a new KJAMineLevlInfo, as after a restart, seeds its Kv window from the recent table
+            KJATestDB.Execute("UPDATE dbo.G01M01RealData SET Color=1 WHERE SensorCode='001A01'");
+            // a new KJAMineLevlInfo, as after a restart, loads the RealData rows (Color too) and seeds
+            // its Kv window from the recent table
             KJFeeder Feeder = new KJFeeder().Add("001A01", "0.40", m_BaseTime.AddMinutes(55), "001D01", "开", m_BaseTime.AddMinutes(55));
             FunSample(Feeder);
 
@@ -92,6 +93,7 @@ namespace KJADataServer.Tests
             Assert.Equal(Kv, ((KJSensorValueInfo)Feeder.Published[0]["001A01"]).ProKV, 2);
             DataTable RealData = KJATestDB.Query("SELECT KvValue FROM dbo.G01M01RealData WHERE SensorCode='001A01'");
             Assert.Equal(Kv, Convert.ToDouble(RealData.Rows[0][0]), 2);
+            Assert.True(((KJSensorValueInfo)Feeder.Published[0]["001A01"]).ColorValue);
         }
 
         [Fact]
@@ -103,6 +105,19 @@ namespace KJADataServer.Tests
             int Count = Feeder.Published.Count;
             Thread.Sleep(600);
             Assert.Equal(Count, Feeder.Published.Count);
+
+            // stopped by a client while the first tick publishes: no tick follows
+            KJAMineLevlInfo MineLevlInfo = new KJAMineLevlInfo(KJATestDB.MineCode, KJATestDB.GroupCode);
+            Feeder = new KJFeeder().Add("001A01", "0.31", m_BaseTime.AddSeconds(10));
+            Feeder.OnBatchWritten = Batch => MineLevlInfo.FunStopSampling();
+            MineLevlInfo.On_KJARealDataReleasetEvent += Feeder.OnRelease;
+            Assert.True(MineLevlInfo.FunStartSampling(KJSystemDBType.KJSQLSERVER));
+            for (int i = 0; i < 200 && Feeder.Published.Count == 0; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(600);
+            Assert.Single(Feeder.Published);
         }
 
         [Fact]
@@ -130,17 +145,12 @@ namespace KJADataServer.Tests
         }
 
         /// <summary>
-        /// The text of the event log entries written while one tick samples an empty KJ table
-        /// (MONO_EVENTLOG_TYPE=local:folder, as the README's test command sets it).
+        /// The text of the event log entries written while one tick samples an empty KJ table.
         /// </summary>
         private string FunLogOfAnEmptyKJTick(int KJType)
         {
             KJATestDB.ResetGroup(100, KJType, 1);
-            string strLogFolder = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), MonitorCommon.MSRPDiagnostics.MSRPEventLogName);
-            Func<string, int> EntryNumber = strFile => int.Parse(Path.GetFileNameWithoutExtension(strFile));
-            int LastEntry = Directory.Exists(strLogFolder) ? Directory.GetFiles(strLogFolder).Select(EntryNumber).DefaultIfEmpty(0).Max() : 0;
-            FunSample(new KJFeeder().Add());
-            return string.Join("\n", Directory.GetFiles(strLogFolder).Where(strFile => EntryNumber(strFile) > LastEntry).Select(File.ReadAllText));
+            return KJATestDB.LogWrittenDuring(() => FunSample(new KJFeeder().Add()));
         }
 
         [Fact]
