@@ -22,6 +22,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         private string		    m_strMineCode;
         private string          m_strGroupCode;
         private System.Timers.Timer m_CheckDataTimer;
+        private bool            m_IsCheckStart = false;
 
         /// <summary>
         /// 检测时间,DataBase该参数读取的时间格式为:(Hour:Minute)
@@ -90,6 +91,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 m_CheckDataTimer.AutoReset = true;
 
                 //启动检测数据库定时器事件响应
+                m_IsCheckStart = true;
                 m_CheckDataTimer.Start();
                 return true;
             }
@@ -116,6 +118,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     return false;
                 }
 
+                m_IsCheckStart = false;
                 m_CheckDataTimer.Stop();
                 return true;
             }
@@ -149,10 +152,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
             //获取传感器的保存时间
             DataTable SaveLogTab = SensorMoveSaveInfo.FunGetSaveLogTable(m_strMineCode, m_strGroupCode);
 
-			// Full move only when the server time is exactly HH:00:00 and the hour string matches
-			// GetCheckTime. The hour is not zero-padded, so 9 o'clock compares as "9". With hourly
-			// ticks a zero second is rarely hit, so the per-sensor path usually runs.
-			if (CurrentTime.Hour.ToString() == m_KJASysInfo.GetCheckTime && CurrentTime.Minute == 0 && CurrentTime.Second == 0)
+			// Full move on the tick that falls in the hour of GetCheckTime (hour, or hour:minute).
+			// The hour is not zero-padded, so 9 o'clock compares as "9".
+			if (CurrentTime.Hour.ToString() == m_KJASysInfo.GetCheckTime.Split(':')[0])
 			{
                 //到达检测时间，将所有传感器的数据转移到历史表
 				FunSaveDateToHistoryTable(m_SensorIndexTab, CurrentTime, m_strMineCode, m_strGroupCode);
@@ -168,8 +170,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
             //根据最新的传感器索引表获取新的传感器的保存情况信息
             m_SensorSaveCol = SensorMoveSaveInfo.FunGetSensorSaveInfoCol(m_strMineCode, m_strGroupCode, m_SensorIndexTab);
 			
-			//启动定时器
-			m_CheckDataTimer.Start();
+			//启动定时器（检测未被停止时）
+			if (m_IsCheckStart)
+				m_CheckDataTimer.Start();
 
 			
 			// The index table and save-info collection were rebuilt above, so the next tick sees
@@ -246,12 +249,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     return true;
                 }
 
-                // No transaction covers the three batches. If the delete or log batch fails after
-                // the move, copied rows stay in both tables.
+                // One transaction covers the three batches. If the delete or log batch fails after
+                // the move, the copy is rolled back with it.
                 using (ConnectDB)
                 {
                     MySQLCmd2.CommandText = strMoveAllSql;
                     ConnectDB.Open();
+                    MySQLCmd2.Transaction = ConnectDB.BeginTransaction();
                     MySQLCmd2.ExecuteNonQuery();
 
                     if (strDeleteAllSql != "")
@@ -268,6 +272,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
                     // The exception is logged and false returned. The caller ignores the result,
                     // and the timer still restarts.
+                    MySQLCmd2.Transaction.Commit();
                     ConnectDB.Close();
                  }
 
@@ -415,12 +420,12 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     return true;
                 }
 
-                // Same order as the full move: copy, then delete, then log, with no transaction
-                // between them.
+                // Same order as the full move: copy, then delete, then log, in one transaction.
                 using (ConnectDB)
                 {
                     MySQLCmd2.CommandText = strMoveAllSql;
                     ConnectDB.Open();
+                    MySQLCmd2.Transaction = ConnectDB.BeginTransaction();
                     MySQLCmd2.ExecuteNonQuery();
 
                     if (strDeleteAllSql != "")
@@ -435,6 +440,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         MySQLCmd2.ExecuteNonQuery();
                     }
 
+                    MySQLCmd2.Transaction.Commit();
                     ConnectDB.Close();
                 }
 
@@ -453,8 +459,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
         /// </summary>
         private void FunFixSensorIndexTableWithNewAddress()
         {
-            // Errors here are swallowed so a broken definition table never blocks the data move
-            // that follows.
+            // Errors here are logged, not thrown, so a broken definition table never blocks the
+            // data move that follows.
             try
             {
              
@@ -489,9 +495,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     string strSensorCode =dataRow["SensorCode"].ToString();
                     string strAddress = dataRow["Address"].ToString();
 
-                    // SensorCode is inlined into the filter unescaped; a quote in a code throws,
-                    // and the outer catch abandons the rest of the sync.
-                    DataRow[] dataRows = MyDataTable.Select("Point='" + strSensorCode + "'");
+                    DataRow[] dataRows = MyDataTable.Select("Point='" + strSensorCode.Replace("'", "''") + "'");
 
                     // 传感器索引表中的传感器地址与设备定义表中不一样更新KJ_Sensor_Index事实表
                     if (dataRows.Length > 0)
@@ -502,8 +506,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         // definition keep their address.
                         if (strAddress != minAddress)
                         {
-                            // One connection and UPDATE per changed sensor; failures are dropped
-                            // silently inside the call.
+                            // One connection and UPDATE per changed sensor; failures are logged
+                            // inside the call.
                             FunUpdateSensorIndexTable(strSensorCode, minAddress);
                         }
                     }                   
@@ -511,8 +515,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                
             }
-            catch
+            catch (Exception ex)
             {
+                MSRPDiagnostics.Instance.LoginEvent(this, "同步传感器地址出错:" + ex.ToString(), EventLogEntryType.Error);
             }
 
         }
@@ -549,8 +554,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
                 return;
             }
-            catch
+            catch (Exception ex)
             {
+                MSRPDiagnostics.Instance.LoginEvent(this, "更新传感器地址出错:" + ex.ToString(), EventLogEntryType.Error);
                 return;
             }
         }

@@ -90,7 +90,6 @@ String strExecuteSQL = "			";
                         }
  
 						fResultKV=0;
-						fResultKV = Convert.ToSingle(CurrentInfo.ProKV.ToString());
                     	bool IsNum = KJAZipClassName.IsNumeric(CurrentInfo.ProKV.ToString(), ref fResultKV);
                         if (!IsNum)
                             fResultKV = 0.00f;
@@ -209,6 +208,10 @@ String strExecuteSQL = "			";
 
                     KJSensorValueInfo CurrentInfo = (KJSensorValueInfo)SensorValueCol[strSensorCode];
 
+                    // 没有实时值的传感器跳过
+                    if (CurrentInfo == null)
+                        continue;
+
                     //此情况下传感器是运行状态的时候，才有存历史数据的情况
                     if (CurrentInfo.ProSensorStateValue == SensorState.Calibration || 
                         CurrentInfo.ProSensorStateValue == SensorState.Testing)
@@ -255,19 +258,24 @@ String strExecuteSQL = "			";
                         using (conn)
                         {
 
-                            // Insert runs before delete on one connection so rows are copied
-                            // before removal. Any error is swallowed and the next sensor proceeds.
+                            // Insert runs before delete in one transaction so rows are copied
+                            // before removal, or neither happens. An error is logged and the next
+                            // sensor proceeds.
                             cdm.CommandText = strTempSQLSentence;
                             conn.Open();
+                            cdm.Transaction = conn.BeginTransaction();
                             cdm.ExecuteNonQuery();
                             cdm.CommandText = strTempDeleteSentence;
                             cdm.ExecuteNonQuery();
+                            cdm.Transaction.Commit();
                             conn.Close();
                         }
 
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "移动传感器历史数据出错:" + ex.ToString(),
+                            System.Diagnostics.EventLogEntryType.Error);
                     }
                 }
 

@@ -48,8 +48,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
             try
             {
                 // The log table is grouped by SensorCode and SaveMode, so a sensor can have
-                // several rows. Only the first is used, not the latest across modes.
-                DataRow[] rows = SaveLogTab.Select("SensorCode='" + strSensorCode + "'");
+                // several rows. The latest across modes comes first.
+                DataRow[] rows = SaveLogTab.Select("SensorCode='" + strSensorCode.Replace("'", "''") + "'", "SaveTime DESC");
 
                 if (rows.Length > 0)
                 {
@@ -57,12 +57,11 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
                     // 获取上次保存时间
                     m_LastSaveTime = Convert.ToDateTime(dataRow["SaveTime"].ToString());
+                    m_IsNull = false;
                 }
                 // 第一次保存
                 else
                 {
-                    // Set only here and never cleared, so FunReNewInfo can't turn a first-save
-                    // sensor back into a normal one.
                     m_IsNull = true;
                 }
 
@@ -88,11 +87,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 // 更新保存表，重新获取实体信息
                 m_SaveLogTab = SaveLogTab;
-                // The bool result is ignored; a failed reload keeps the previous values and still
-                // returns true.
-                FunGetSaveInfo(m_SaveLogTab, m_SensorCode);
-
-                return true;
+                // A failed reload keeps the previous values and returns false.
+                return FunGetSaveInfo(m_SaveLogTab, m_SensorCode);
             }
             catch (Exception ex)
             {
@@ -117,8 +113,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 DataSet				MyDataSet=new DataSet();
                 DataTable			MyDataTable;
 
-                // Latest save time per sensor and save mode. A null return on failure makes
-                // FunGetSaveInfo throw, log, and mark no sensor as first-save.
+                // Latest save time per sensor and save mode. On failure null is returned, and
+                // FunGetSensorSaveInfoCol then gives no sensor's save state.
                 string ReadSql = "SELECT MAX(SaveTime) AS SaveTime, SensorCode,SaveMode FROM " + KJAZipClassName.GetFullTableName(EnumTableName.Sys_ReadNormalDataLog, strMineCode, strGroupCode) + " GROUP BY SensorCode,SaveMode";
 
                 using (ConnectDB)
@@ -135,8 +131,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch(Exception ex)
             {
                 MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), EventLogEntryType.Error);
-                // Null here reaches the constructors as their log table; each sensor then logs an
-                // error and keeps default values.
                 return null;
             }
         }
@@ -155,6 +149,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
             DataRow dataRow;
             string strSensorCode;
             SensorMoveSaveInfo moveSaveInfo;
+
+            // 保存日志读取失败时不给出保存情况，本次不移动任何传感器
+            if (SaveLogTable == null)
+                return tempTable;
 
             for (int i = 0; i < SensorIndexTable.Rows.Count;i++ )
             {

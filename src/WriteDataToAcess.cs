@@ -39,10 +39,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 m_strMDBWeekPath = "KJADataMode-" + week.ToString("yyyy-MM-dd") + ".mdb";
                 strDBName = path + m_strMDBWeekPath;
-                // Built from a second DateTime.Now reading, so around midnight this name can
-                // differ from strDBName. Then the existence check and the write target refer to
-                // different days.
-                strModeDBName = path+"KJADataMode-" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".mdb";
+                // Built from the same reading as strDBName, so the existence check and the write
+                // target are the same day's file.
+                strModeDBName = path+"KJADataMode-" + week.ToString("yyyy-MM-dd") + ".mdb";
                 // Null or empty input is logged and reported as false. The day's file has not been
                 // created at this point.
                 if (SensorInfoCol == null || SensorInfoCol.Count < 1)
@@ -52,16 +51,23 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 if (File.Exists(strModeDBName))
                 {
-                    FunWriteValueToDB(SensorInfoCol, strDBName);
+                    if (!FunWriteValueToDB(SensorInfoCol, strDBName))
+                        return false;
                 }
                 else
                 {
                     // First write of the day: clone the template, fill SensorDefine once, then add
                     // the values. If two calls reach this at once, the second copy throws because
-                    // File.Copy does not overwrite.
+                    // File.Copy does not overwrite. A day's file whose definitions could not be
+                    // copied is deleted, so the next call makes it again.
                     File.Copy(path + m_strMDBModeName, strDBName);//从基本模板文件中copy出当日模板文件
-                    FunCopySensorDefineToAcess(strDBName, SensorDefineTable);
-                    FunWriteValueToDB(SensorInfoCol, strDBName);
+                    if (!FunCopySensorDefineToAcess(strDBName, SensorDefineTable))
+                    {
+                        File.Delete(strDBName);
+                        return false;
+                    }
+                    if (!FunWriteValueToDB(SensorInfoCol, strDBName))
+                        return false;
                 }
                 return true;
             }
@@ -121,31 +127,33 @@ namespace IXVOTEC.MSRP.KJADataSampling
         {
             try
             {
-                // The connection is not disposed, so if an insert throws, it stays open until
-                // garbage collection.
+                // The using block closes the connection even when an insert throws.
                 string cnnstr = "Provider=Microsoft.Jet.OLEDB.4.0;" + "Data Source=" + AcessPath;
                 OleDbConnection myOleDbConn = new OleDbConnection(cnnstr);
                 OleDbCommand myOleDbCommand = myOleDbConn.CreateCommand();//创建command对象
-                myOleDbConn.Open();
-                // 遍历传感器
-                foreach (System.Collections.DictionaryEntry tempEntry in SensorInfoCol)
+                using (myOleDbConn)
                 {
-                    KJSensorValueInfo tempKJSensorValueInfo = (KJSensorValueInfo)tempEntry.Value;
-                    // Confirmed and failed sensors are not recorded.
-                    if (tempKJSensorValueInfo.ProSensorStateValue == SensorState.SenSorConfirmed || tempKJSensorValueInfo.ProSensorStateValue == SensorState.SenSorFailure)
+                    myOleDbConn.Open();
+                    // 遍历传感器
+                    foreach (System.Collections.DictionaryEntry tempEntry in SensorInfoCol)
                     {
-                        continue;//传感器被确认了
+                        KJSensorValueInfo tempKJSensorValueInfo = (KJSensorValueInfo)tempEntry.Value;
+                        // Confirmed and failed sensors are not recorded.
+                        if (tempKJSensorValueInfo.ProSensorStateValue == SensorState.SenSorConfirmed || tempKJSensorValueInfo.ProSensorStateValue == SensorState.SenSorFailure)
+                        {
+                            continue;//传感器被确认了
+                        }
+                        string strSqlCommondText = "INSERT INTO SensorValue (SensorCode,RecTime,DataValue)"
+                                       + "VALUES(?,?,?)";
+                        myOleDbCommand.CommandText = strSqlCommondText;
+                        myOleDbCommand.Parameters.Clear();
+                        myOleDbCommand.Parameters.AddWithValue("?", tempKJSensorValueInfo.GetSensorCode);
+                        myOleDbCommand.Parameters.AddWithValue("?", tempKJSensorValueInfo.RecTimeValue);
+                        myOleDbCommand.Parameters.AddWithValue("?", tempKJSensorValueInfo.RealDataValue.ToString());
+                        myOleDbCommand.ExecuteNonQuery();
                     }
-                    string strSqlCommondText = "INSERT INTO SensorValue (SensorCode,RecTime,DataValue)"
-                                   + "VALUES(?,?,?)";
-                    myOleDbCommand.CommandText = strSqlCommondText;
-                    myOleDbCommand.Parameters.Clear();
-                    myOleDbCommand.Parameters.AddWithValue("?", tempKJSensorValueInfo.GetSensorCode);
-                    myOleDbCommand.Parameters.AddWithValue("?", tempKJSensorValueInfo.RecTimeValue);
-                    myOleDbCommand.Parameters.AddWithValue("?", tempKJSensorValueInfo.RealDataValue.ToString());
-                    myOleDbCommand.ExecuteNonQuery();
+                    myOleDbConn.Close();
                 }
-                myOleDbConn.Close();
                 return true;
             }
             catch (System.Exception er)

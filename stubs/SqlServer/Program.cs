@@ -1,6 +1,7 @@
 // A stand-in for SQL Server for the KJA data service, written for this project.
 // It speaks the subset of the TDS protocol that Mono's System.Data.SqlClient uses
-// (PRELOGIN without encryption, LOGIN7, SQL batches, sp_executesql RPCs, attention)
+// (PRELOGIN without encryption, LOGIN7, SQL batches, sp_executesql RPCs, attention,
+// begin/commit/rollback of a local transaction)
 // and passes each statement to PostgreSQL through Npgsql.
 // Usage: SqlServer <port> "<Npgsql connection string>" [-v]
 using System;
@@ -100,6 +101,10 @@ namespace SqlServerStub
                     {
                         Rpc(payload);
                     }
+                    else if (type == 0x0E)
+                    {
+                        Transaction(payload);
+                    }
                     else if (type == 0x06)
                     {
                         Program.Log("spid " + spid + " attention");
@@ -191,6 +196,47 @@ namespace SqlServerStub
             {
                 Program.Log("spid " + spid + " logged in, database " + database + ", packet size " + packetSize);
             }
+        }
+
+        // Transaction manager request: begin, commit and rollback become BEGIN, COMMIT and ROLLBACK
+        // on PostgreSQL; the answer is the ENVCHANGE that SqlClient waits for, with the spid as the
+        // transaction descriptor.
+        private void Transaction(byte[] payload)
+        {
+            int request = BitConverter.ToUInt16(payload, BitConverter.ToInt32(payload, 0));
+            string sql = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
+            if (sql == null)
+            {
+                SendError("Transaction request " + request + " is not supported by this stand-in", 0xFD);
+                return;
+            }
+            if (Program.Verbose)
+            {
+                Program.Log("spid " + spid + " transaction: " + sql);
+            }
+            try
+            {
+                using (var cmd = new NpgsqlCommand(sql, pg))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (Exception e)
+            {
+                SendError(e.Message, 0xFD);
+                return;
+            }
+            byte[] descriptor = BitConverter.GetBytes((long)spid);
+            var body = new TokenWriter();
+            body.Byte(request == 5 ? 8 : request == 7 ? 9 : 10);
+            body.Byte(request == 5 ? 8 : 0);
+            body.Bytes(request == 5 ? descriptor : new byte[0]);
+            body.Byte(request == 5 ? 0 : 8);
+            body.Bytes(request == 5 ? new byte[0] : descriptor);
+            var w = new TokenWriter();
+            w.Token(0xE3, body);
+            w.Done(0xFD, 0, 0, 0);
+            tds.WriteMessage(0x04, w.ToArray());
         }
 
         // RPC: only sp_executesql (proc id 10) is supported.

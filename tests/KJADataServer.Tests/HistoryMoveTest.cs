@@ -87,6 +87,33 @@ namespace KJADataServer.Tests
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A01' AND SaveTime>'" + m_Now.ToString("yyyy-MM-dd HH:mm:ss") + "'"));
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001A02'"));
             Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog WHERE SensorCode='001D01'"));
+
+            // a delete that fails after the copy takes the copy and the log rows back with it
+            FunCreateSensors();
+            FunAddRecent("001A01", m_Now.AddDays(-10));
+            FunAddLog("001A01", m_Now.AddDays(-2));
+            KJATestDB.Execute("REVOKE DELETE ON dbo.G01M01001A01RecentData FROM kja");
+            FunRunCheckPlanOnce();
+
+            Assert.Equal(0, FunCount("SELECT * FROM dbo.G01M01001A01HistoryData"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01001A01RecentData"));
+            Assert.Equal(1, FunCount("SELECT * FROM dbo.G01M01ReadNormalDataLog"));
+        }
+
+        [Fact]
+        public void AReloadedSaveLogUpdatesTheSaveState()
+        {
+            DataTable SaveLog = new DataTable();
+            SaveLog.Columns.Add("SaveTime", typeof(DateTime));
+            SaveLog.Columns.Add("SensorCode", typeof(string));
+            SaveLog.Columns.Add("SaveMode", typeof(int));
+            SensorMoveSaveInfo SaveInfo = new SensorMoveSaveInfo("001A01", KJATestDB.MineCode, KJATestDB.GroupCode, SaveLog);
+            Assert.True(SaveInfo.ProIsSaveInfoNull);
+
+            SaveLog.Rows.Add(m_Now.AddDays(-1), "001A01", 0);
+            Assert.True(SaveInfo.FunReNewInfo(SaveLog));
+            Assert.False(SaveInfo.ProIsSaveInfoNull);
+            Assert.Equal(m_Now.AddDays(-1), SaveInfo.ProLastSaveTime);
         }
 
         [Fact]
@@ -112,6 +139,8 @@ namespace KJADataServer.Tests
         public void SaveSensorInfoToHistoryTableMovesRowsBeforeTheFullCutoff()
         {
             Hashtable SensorValueCol = FunCreateSensors();
+            // an indexed sensor without a value is skipped
+            SensorValueCol.Remove("001D01");
             FunAddRecent("001A01", m_Now.AddDays(-10));
             FunAddRecent("001A01", m_Now.AddDays(-6));
             FunAddLog("001A01", m_Now.AddDays(-8));
