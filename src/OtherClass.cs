@@ -272,15 +272,14 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 {
                     // The snapshot lets handlers be removed during the loop without disturbing
                     // iteration.
-                    System.Delegate[] ds_tester_test = ev_ServerBroadCastData.GetInvocationList();
-                    for (int i = 0; i < ds_tester_test.Length; i++)
+                    System.Delegate[] tInvocationList = ev_ServerBroadCastData.GetInvocationList();
+                    for (int i = 0; i < tInvocationList.Length; i++)
                     {
-                        System.Delegate d_test;
-                        d_test = ds_tester_test[i];
+                        System.Delegate tDelegate = tInvocationList[i];
                         try
                         {
-                            EVENT_ServerBroadCastData my_test = (EVENT_ServerBroadCastData)d_test;
-                            my_test(pKJSensorValueInfo, RecTime, SensorValue);
+                            EVENT_ServerBroadCastData tHandler = (EVENT_ServerBroadCastData)tDelegate;
+                            tHandler(pKJSensorValueInfo, RecTime, SensorValue);
                         }
                         catch
                         {
@@ -288,7 +287,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                             {
                                 // A throwing subscriber is removed permanently and must subscribe
                                 // again to receive further broadcasts.
-                                ev_ServerBroadCastData -= (EVENT_ServerBroadCastData)d_test;
+                                ev_ServerBroadCastData -= (EVENT_ServerBroadCastData)tDelegate;
                             }
                             continue;
                         }
@@ -311,21 +310,20 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 if (ev_ServerCaculateCannonEnd != null)
                 {
-                    System.Delegate[] ds_tester_test = ev_ServerCaculateCannonEnd.GetInvocationList();
-                    for (int i = 0; i < ds_tester_test.Length; i++)
+                    System.Delegate[] tInvocationList = ev_ServerCaculateCannonEnd.GetInvocationList();
+                    for (int i = 0; i < tInvocationList.Length; i++)
                     {
-                        System.Delegate d_test;
-                        d_test = ds_tester_test[i];
+                        System.Delegate tDelegate = tInvocationList[i];
                         try
                         {
-                            EVENT_ServerCaculateCannonEnd my_test = (EVENT_ServerCaculateCannonEnd)d_test;
-                            my_test(pKJSensorValueInfo, pCurrentCannonInfo);
+                            EVENT_ServerCaculateCannonEnd tHandler = (EVENT_ServerCaculateCannonEnd)tDelegate;
+                            tHandler(pKJSensorValueInfo, pCurrentCannonInfo);
                         }
                         catch
                         {
                             if (ev_ServerCaculateCannonEnd != null)
                             {
-                                ev_ServerCaculateCannonEnd -= (EVENT_ServerCaculateCannonEnd)d_test;
+                                ev_ServerCaculateCannonEnd -= (EVENT_ServerCaculateCannonEnd)tDelegate;
                             }
                             continue;
                         }
@@ -347,21 +345,20 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 if (ev_ClientStopCannon != null)
                 {
-                    System.Delegate[] ds_tester_test = ev_ClientStopCannon.GetInvocationList();
-                    for (int i = 0; i < ds_tester_test.Length; i++)
+                    System.Delegate[] tInvocationList = ev_ClientStopCannon.GetInvocationList();
+                    for (int i = 0; i < tInvocationList.Length; i++)
                     {
-                        System.Delegate d_test;
-                        d_test = ds_tester_test[i];
+                        System.Delegate tDelegate = tInvocationList[i];
                         try
                         {
-                            EVENT_ClientStopCannon my_test = (EVENT_ClientStopCannon)d_test;
-                            my_test(strWKFaceCode);
+                            EVENT_ClientStopCannon tHandler = (EVENT_ClientStopCannon)tDelegate;
+                            tHandler(strWKFaceCode);
                         }
                         catch
                         {
                             if (ev_ClientStopCannon != null)
                             {
-                                ev_ClientStopCannon -= (EVENT_ClientStopCannon)d_test;
+                                ev_ClientStopCannon -= (EVENT_ClientStopCannon)tDelegate;
                             }
                             continue;
                         }
@@ -382,23 +379,22 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 if (ev_ClientConfireCannon != null)
                 {
-                    System.Delegate[] ds_tester_test = ev_ClientConfireCannon.GetInvocationList();
-                    for (int i = 0; i < ds_tester_test.Length; i++)
+                    System.Delegate[] tInvocationList = ev_ClientConfireCannon.GetInvocationList();
+                    for (int i = 0; i < tInvocationList.Length; i++)
                     {
-                        System.Delegate d_test;
-                        d_test = ds_tester_test[i];
+                        System.Delegate tDelegate = tInvocationList[i];
                         try
                         {
-                            EVENT_ClientConfireCannon my_test = (EVENT_ClientConfireCannon)d_test;
+                            EVENT_ClientConfireCannon tHandler = (EVENT_ClientConfireCannon)tDelegate;
                             // The handler receives the work-face ID first and the user ID second,
                             // the reverse of this method's parameter order.
-                            my_test(strWKFaceID, strUserID);
+                            tHandler(strWKFaceID, strUserID);
                         }
                         catch
                         {
                             if (ev_ClientConfireCannon != null)
                             {
-                                ev_ClientConfireCannon -= (EVENT_ClientConfireCannon)d_test;
+                                ev_ClientConfireCannon -= (EVENT_ClientConfireCannon)tDelegate;
                             }
                             continue;
                         }
@@ -422,21 +418,20 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 if (ev_ServerCaculateCannonStart != null)
                 {
-                    System.Delegate[] ds_tester_test = ev_ServerCaculateCannonStart.GetInvocationList();
-                    for (int i = 0; i < ds_tester_test.Length; i++)
+                    System.Delegate[] tInvocationList = ev_ServerCaculateCannonStart.GetInvocationList();
+                    for (int i = 0; i < tInvocationList.Length; i++)
                     {
-                        System.Delegate d_test;
-                        d_test = ds_tester_test[i];
+                        System.Delegate tDelegate = tInvocationList[i];
                         try
                         {
-                            EVENT_ServerCaculateCannonStart my_test = (EVENT_ServerCaculateCannonStart)d_test;
-                            my_test(pKJSensorValueInfo, pCannonTime, CannonValue, pUserCannonPlan);
+                            EVENT_ServerCaculateCannonStart tHandler = (EVENT_ServerCaculateCannonStart)tDelegate;
+                            tHandler(pKJSensorValueInfo, pCannonTime, CannonValue, pUserCannonPlan);
                         }
                         catch
                         {
                             if (ev_ServerCaculateCannonStart != null)
                             {
-                                ev_ServerCaculateCannonStart -= (EVENT_ServerCaculateCannonStart)d_test;
+                                ev_ServerCaculateCannonStart -= (EVENT_ServerCaculateCannonStart)tDelegate;
                             }
                             continue;
                         }
