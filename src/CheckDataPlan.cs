@@ -83,9 +83,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     return false;
                 }
 
-                // Each call adds another handler, so calling StartCheck twice runs FunCheckDate
+                // Each call adds another handler, so calling StartCheck twice runs FunCheckData
                 // twice per tick.
-                m_CheckDataTimer.Elapsed += new ElapsedEventHandler(FunCheckDate);
+                m_CheckDataTimer.Elapsed += new ElapsedEventHandler(FunCheckData);
                 // The handler stops the timer on entry and restarts it on exit, so a slow move
                 // can't overlap the next tick even with AutoReset on.
                 m_CheckDataTimer.AutoReset = true;
@@ -135,7 +135,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void FunCheckDate(Object sender, ElapsedEventArgs e)
+		private void FunCheckData(Object sender, ElapsedEventArgs e)
 		{	
 			//定时器停止
 			m_CheckDataTimer.Stop();
@@ -157,7 +157,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 			if (CurrentTime.Hour.ToString() == m_KJASysInfo.GetCheckTime.Split(':')[0])
 			{
                 //到达检测时间，将所有传感器的数据转移到历史表
-				FunSaveDateToHistoryTable(m_SensorIndexTab, CurrentTime, m_strMineCode, m_strGroupCode);
+				FunSaveDataToHistoryTable(m_SensorIndexTab, CurrentTime, m_strMineCode, m_strGroupCode);
 			}
             else
             {
@@ -188,7 +188,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         /// <param name="strMineCode">煤矿字段</param>
         /// <param name="strGroupCode">读取数据组编号</param>
         /// <returns></returns>
-		private bool FunSaveDateToHistoryTable(DataTable SensorIndex, DateTime CurrentTime, string strMineCode, string strGroupCode)
+		private bool FunSaveDataToHistoryTable(DataTable SensorIndex, DateTime CurrentTime, string strMineCode, string strGroupCode)
 		{
 			try
 			{
