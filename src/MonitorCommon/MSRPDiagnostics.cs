@@ -11,8 +11,6 @@ namespace MonitorCommon
         /// <summary>
         /// Serves both as event source and as log name, so entries go to a custom log of that name.
         /// </summary>
-        const string MSRPEventLogCaptial = "MSRP数据服务";
-
         public const string MSRPEventLogName = "MSRP数据服务";
 
         private System.Diagnostics.EventLog m_SysEventLog = null;
@@ -31,13 +29,13 @@ namespace MonitorCommon
             try
             {
                 // 指定事件日志的来源。  
-                if (!EventLog.SourceExists(MSRPEventLogCaptial))
+                if (!EventLog.SourceExists(MSRPEventLogName))
                 {
-                    EventLog.CreateEventSource(MSRPEventLogCaptial, MSRPEventLogCaptial);
+                    EventLog.CreateEventSource(MSRPEventLogName, MSRPEventLogName);
                 }
 
-                m_SysEventLog = new System.Diagnostics.EventLog(MSRPEventLogCaptial);
-                m_SysEventLog.Source = MSRPEventLogCaptial;
+                m_SysEventLog = new System.Diagnostics.EventLog(MSRPEventLogName);
+                m_SysEventLog.Source = MSRPEventLogName;
             }
             catch
             {
@@ -54,25 +52,14 @@ namespace MonitorCommon
         /// <param name="MessageType"></param>
         public void LoginEvent(Object sender, string strMessage, EventLogEntryType MessageType)
         {
-            string strMessageType;
-
             if (m_SysEventLog != null)
             {
-                if (MessageType == EventLogEntryType.Error)
-                    strMessageType = "错误";
-                else if (MessageType == EventLogEntryType.Information)
-                    strMessageType = "信息";
-                else if (MessageType == EventLogEntryType.Warning)
-                    strMessageType = "警告";
-                else
-                    strMessageType = "其它";
-
                 string strSender = "";
                 if (sender != null)
                     strSender = sender.ToString();
 
                 // WriteEntry errors are not caught here and reach the caller.
-                m_SysEventLog.WriteEntry(MSRPEventLogCaptial + "--"+strSender + ":"+ strMessage, MessageType);
+                m_SysEventLog.WriteEntry(MSRPEventLogName + "--"+strSender + ":"+ strMessage, MessageType);
             }
 
         }
@@ -88,7 +75,7 @@ namespace MonitorCommon
                 string strSender = "";
                 if (sender != null)
                     strSender = sender.ToString();
-                m_SysEventLog.WriteEntry(MSRPEventLogCaptial + "--" + strSender + ":" + strMessage,
+                m_SysEventLog.WriteEntry(MSRPEventLogName + "--" + strSender + ":" + strMessage,
                     System.Diagnostics.EventLogEntryType.Information);
             }
         }
@@ -100,7 +87,7 @@ namespace MonitorCommon
         {
             if (m_SysEventLog != null)
             {
-                m_SysEventLog.WriteEntry(MSRPEventLogCaptial + ":"  + strMessage,
+                m_SysEventLog.WriteEntry(MSRPEventLogName + ":"  + strMessage,
                     System.Diagnostics.EventLogEntryType.Information);
             }
         }
