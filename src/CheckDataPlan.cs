@@ -97,7 +97,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
 				m_CheckDataTimer.Stop();
 				m_CheckDataTimer.Start();
                 return false;
@@ -124,7 +124,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
                 return false;
             }
         }
@@ -280,7 +280,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 			}
 			catch(Exception ex)
 			{
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
 				return false;
 			}
 		}
@@ -448,7 +448,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
                 return false;
             }
         }
@@ -517,7 +517,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, "同步传感器地址出错:" + ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "同步传感器地址出错:" + ex.ToString(), EventLogEntryType.Error);
             }
 
         }
@@ -556,7 +556,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, "更新传感器地址出错:" + ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "更新传感器地址出错:" + ex.ToString(), EventLogEntryType.Error);
                 return;
             }
         }
@@ -595,7 +595,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch(Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
                 // Falls back to the server's current time, so a caller sees "saved just now"
                 // instead of an error.
                 return KJACommonFunDefine.FunGetServerCurrentDate();

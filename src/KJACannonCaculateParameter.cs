@@ -116,7 +116,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取喷雾因子参数出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "获取喷雾因子参数出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
             }
         }
 
@@ -153,7 +153,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch (Exception ex)
             {
                 // Callers must accept null here; FunIsSensorInActiveWorkSpace checks for it.
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取工作面传感器绑定关系出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "获取工作面传感器绑定关系出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
         }
@@ -206,7 +206,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 // On failure the error is logged and the partly filled list is returned instead
                 // of null, so ProGetActiveWKFaceCol is never null.
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取活动工作面出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "获取活动工作面出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return myWKFaceCol;
             }
         }

@@ -191,7 +191,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         }
         catch (Exception ex)
         {
-            MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "获取放炮峰值出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+            MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "获取放炮峰值出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
             return null;
         }
     }
@@ -260,7 +260,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         }
         catch (Exception ex)
         {
-            MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "保存放炮信息出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+            MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "保存放炮信息出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
             return false;
         }
     }

@@ -147,7 +147,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch (Exception ex)
             {
 
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
         }
@@ -193,14 +193,14 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 if(CurrentTable.Rows.Count>=1)
                     return CurrentTable;
                 else
-                    MonitorCommon.MSRPDiagnostics.Instance.LoginEvent( "没有获取到kj2003的数据");
+                    MonitorCommon.MSRPDiagnostics.Instance.LogEvent( "没有获取到kj2003的数据");
 
                 return CurrentTable;
             }
             catch (Exception ex)
             {
 
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "没有获取到kj2003的数据"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
@@ -247,14 +247,14 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 if(CurrentTable.Rows.Count>=1)
                     return CurrentTable;
                 else
-                     MonitorCommon.MSRPDiagnostics.Instance.LoginEvent( "没有获取到KJ2005的数据");
+                     MonitorCommon.MSRPDiagnostics.Instance.LogEvent( "没有获取到KJ2005的数据");
 
                 return CurrentTable;
             }
             catch (Exception ex)
             {
 
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "没有获取到KJ2005的数据" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
@@ -278,13 +278,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 m_SamplingTimer.AutoReset = false;
                 m_SamplingTimer.Start();
                 m_IsSampleStart = true;
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "启动数据采样成功",System.Diagnostics.EventLogEntryType.Information);
                 return true;
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(),
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
 
                 // Stop followed by Start restarts the countdown of an already built timer, so
@@ -314,7 +314,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 m_IsSampleStart = false;
 
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "外界暂停数据采集服务",System.Diagnostics.EventLogEntryType.Warning);
             }
             catch
@@ -338,7 +338,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 m_IsSampleStart = true;
 
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "重新启动数据采集服务", System.Diagnostics.EventLogEntryType.Warning);
             }
             catch
@@ -364,7 +364,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 m_IsSampleStart = false;
 
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "外界暂停数据采集服务", System.Diagnostics.EventLogEntryType.Warning);
             }
             catch
@@ -432,7 +432,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 if (!m_SensorValueCaculateAndStoreInfo.ReNewSensorRealValue(ref m_KJASensorInfoTab,
                     m_CurrentTable, KJADataTable, m_CannonParaInfo, m_MineCode, m_GroupCode, m_KJASysInfo, ref strExecuteInfo))
                 {
-                    MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(strExecuteInfo);
+                    MonitorCommon.MSRPDiagnostics.Instance.LogEvent(strExecuteInfo);
                 }
 
                 //把施加更新后实时数据保存到当前系统对应的数据库中的实时数据表中
@@ -462,7 +462,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 // Any error is logged and the timer restarts, so one failed run does not end
                 // sampling, unless sampling was paused or stopped meanwhile.
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, 
                     "在采样过程中出现错误，采样进行重启:"+ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
 
                 m_SamplingTimer.Stop();
@@ -562,7 +562,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null,
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null,
                     "加载KJA传感器实时值出错:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }

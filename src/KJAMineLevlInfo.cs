@@ -166,7 +166,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, " 在放炮结束中客户端退出连接发生错误:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, " 在放炮结束中客户端退出连接发生错误:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
                 // These calls need m_DataSamplingObj, which exists only after FunStartSampling has
                 // run. Sampling is paused and then resumed right away once the failure has been
                 // logged.
@@ -206,7 +206,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                                 // assignment. Once it passes, the failed client is removed and the
                                 // removal is logged at Information level.
                                 HANDLER_CannonStarted -= dae;
-                                MSRPDiagnostics.Instance.LoginEvent(this, " 在放炮开始过中客户端退出连接:" + err.Message, System.Diagnostics.EventLogEntryType.Information);
+                                MSRPDiagnostics.Instance.LogEvent(this, " 在放炮开始过中客户端退出连接:" + err.Message, System.Diagnostics.EventLogEntryType.Information);
                             }
                         }
                     }
@@ -214,7 +214,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, " 在放炮开始过中客户端退出连接发生错误:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, " 在放炮开始过中客户端退出连接发生错误:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
 
                 this.m_DataSamplingObj.PauseSampling();
                 this.m_DataSamplingObj.ContinueSampling();
@@ -275,7 +275,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
         }
@@ -289,7 +289,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 // If sampling was never started, the field is null. The resulting exception is
                 // swallowed, so stopping then does nothing.
                 this.m_DataSamplingObj.StopSampling();
-                MSRPDiagnostics.Instance.LoginEvent(this, "KJA数据服务被停止", System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "KJA数据服务被停止", System.Diagnostics.EventLogEntryType.Error);
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch (Exception err)
             {
 
-                MSRPDiagnostics.Instance.LoginEvent(this, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
 
                 return false;
             }
@@ -353,7 +353,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         {
                             if (dae != null)
                             {
-                                MSRPDiagnostics.Instance.LoginEvent(this, "在发布数据过程中客户端退出连接" + err.Message, System.Diagnostics.EventLogEntryType.FailureAudit);
+                                MSRPDiagnostics.Instance.LogEvent(this, "在发布数据过程中客户端退出连接" + err.Message, System.Diagnostics.EventLogEntryType.FailureAudit);
                                 // Clients that fail while receiving real-time data are
                                 // unsubscribed. The failure is logged as FailureAudit, not Error.
                                 On_KJARealDataReleasetEvent -= dae;
@@ -364,7 +364,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, "在客户端退数据发布时发生错误:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "在客户端退数据发布时发生错误:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
                 this.m_DataSamplingObj.PauseSampling();
                 this.m_DataSamplingObj.ContinueSampling();
             }
@@ -384,12 +384,12 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 this.m_DataSamplingObj.PauseSampling();
                 this.m_ServerMessagePath.FunSetCannonStop(strWKFaceCode);
 
-                MSRPDiagnostics.Instance.LoginEvent(this, "客户端取消放炮", System.Diagnostics.EventLogEntryType.FailureAudit);
+                MSRPDiagnostics.Instance.LogEvent(this, "客户端取消放炮", System.Diagnostics.EventLogEntryType.FailureAudit);
                 this.m_DataSamplingObj.ContinueSampling();
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, "在客户端取消放炮中:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "在客户端取消放炮中:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
                 // 采样未启动时没有采样对象，无需恢复
                 if (this.m_DataSamplingObj != null)
                     this.m_DataSamplingObj.ContinueSampling();
@@ -410,13 +410,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 this.m_DataSamplingObj.PauseSampling();
                 this.m_ServerMessagePath.FunConfrimCannon(strUserID, strWKFaceCode);
 
-                MSRPDiagnostics.Instance.LoginEvent(this, "客户端确定放炮", System.Diagnostics.EventLogEntryType.SuccessAudit);
+                MSRPDiagnostics.Instance.LogEvent(this, "客户端确定放炮", System.Diagnostics.EventLogEntryType.SuccessAudit);
 
                 this.m_DataSamplingObj.ContinueSampling();
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, "在客户端确认放炮中:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "在客户端确认放炮中:" + err.Message, System.Diagnostics.EventLogEntryType.Error);
                 // 采样未启动时没有采样对象，无需恢复
                 if (this.m_DataSamplingObj != null)
                     this.m_DataSamplingObj.ContinueSampling();
@@ -494,7 +494,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
 
                 return false;
             }
@@ -529,7 +529,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             catch (Exception err)
             {
                 // The sender is null because this method is static and has no instance to report.
-                MSRPDiagnostics.Instance.LoginEvent(null, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(null, err.ToString(), System.Diagnostics.EventLogEntryType.Error);
 
                 return null;
             }
@@ -562,7 +562,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception err)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, "获取保存日志中：" + err.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, "获取保存日志中：" + err.ToString(), System.Diagnostics.EventLogEntryType.Error);
 
                 return null;
             }

@@ -159,7 +159,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 								}
 								catch (Exception ex)
 								{
-									MSRPDiagnostics.Instance.LoginEvent(this,"在计算波峰波谷比中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+									MSRPDiagnostics.Instance.LogEvent(this,"在计算波峰波谷比中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 								}
 								#endregion
 
@@ -194,7 +194,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 							}
 							catch (Exception ex)
 							{
-								MSRPDiagnostics.Instance.LoginEvent(this,"在计算Kv中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+								MSRPDiagnostics.Instance.LogEvent(this,"在计算Kv中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 							}
 							#endregion
 							//放入实时值哈希表
@@ -221,7 +221,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 					}
 					catch (Exception ex)
 					{
-						MSRPDiagnostics.Instance.LoginEvent(this,"在创建实时值中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+						MSRPDiagnostics.Instance.LogEvent(this,"在创建实时值中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 					}				
 					#endregion
 				}
@@ -268,7 +268,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 			}
 			catch(Exception ex)
 			{
-				MSRPDiagnostics.Instance.LoginEvent(this,"在更新传感器实时值中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+				MSRPDiagnostics.Instance.LogEvent(this,"在更新传感器实时值中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 				if(strError!="")
 					strError="\r\n新建传感器类型出错"+strError;
 				strError=ex.ToString()+strError;
@@ -372,7 +372,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 			}
 			catch(Exception ex)
 			{
-				MSRPDiagnostics.Instance.LoginEvent(this,"在创建新传感器信息中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+				MSRPDiagnostics.Instance.LogEvent(this,"在创建新传感器信息中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 				return null;
 			}
 		}
@@ -522,7 +522,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 			}
 			catch(Exception ex)
 			{
-				MSRPDiagnostics.Instance.LoginEvent(this,"在创建传感器表中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
+				MSRPDiagnostics.Instance.LogEvent(this,"在创建传感器表中:"+ex.ToString(),System.Diagnostics.EventLogEntryType.Error);
 				return false;
 			}
 		}

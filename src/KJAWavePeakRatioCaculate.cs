@@ -179,7 +179,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         catch (Exception ex)
                         {
                             // 放炮开始没有上报时不再跟踪本次放炮，重新判断开始
-                            MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在放炮开始处理中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                            MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "在放炮开始处理中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                             this.m_SensorValueCol.Clear();
                             this.m_IsCannonStart = false;
                         }
@@ -292,7 +292,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 // Any failure is logged and resets to idle. A blast in progress is reported as
                 // ended without being saved; the buffered points are lost, but m_LastCannonInfo
                 // is kept.
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在放炮计算中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "在放炮计算中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 if (this.m_IsCannonStart)
                 {
                     this.m_ServerMessagePath.FunSetCannonEnd(this.m_KJSensorValueInfo, null);
@@ -487,7 +487,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在保存放炮比值中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "在保存放炮比值中:" + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 // A failure after FunCaculateRatio (saving the record) keeps the ratios it
                 // computed and their over-limit result; before it, the ratios stay as passed in
                 // and IsRatioOver is false.
@@ -691,7 +691,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception Exc)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "在放炮结束判断中:" + Exc.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "在放炮结束判断中:" + Exc.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 throw Exc;
             }
 

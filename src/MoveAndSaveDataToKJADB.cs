@@ -156,7 +156,7 @@ String strExecuteSQL = "			";
                     catch (Exception ex)
                     {
 
-                        MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this,"写入传感器值时出错:" + 
+                        MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this,"写入传感器值时出错:" + 
                             ex.ToString() + "SQL语句为" + strExecuteSQL,System.Diagnostics.EventLogEntryType.Error);
                     }
                     
@@ -167,7 +167,7 @@ String strExecuteSQL = "			";
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString() +
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, ex.ToString() +
                     "SQL语句为" + strExecuteInfo,System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
@@ -274,7 +274,7 @@ String strExecuteSQL = "			";
                     }
                     catch (Exception ex)
                     {
-                        MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, "移动传感器历史数据出错:" + ex.ToString(),
+                        MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, "移动传感器历史数据出错:" + ex.ToString(),
                             System.Diagnostics.EventLogEntryType.Error);
                     }
                 }
@@ -284,7 +284,7 @@ String strExecuteSQL = "			";
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), 
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), 
                     System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
@@ -356,13 +356,13 @@ String strExecuteSQL = "			";
 
                 m_SensorIndexTable = CurrentTable;
                 if (m_SensorIndexTable.Rows.Count < 1)
-                    MonitorCommon.MSRPDiagnostics.Instance.LoginEvent("当前传感器索引表没有数据:(" + strSQLSentence + ")");
+                    MonitorCommon.MSRPDiagnostics.Instance.LogEvent("当前传感器索引表没有数据:(" + strSQLSentence + ")");
 
                 return true;
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
 

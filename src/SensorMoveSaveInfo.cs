@@ -69,7 +69,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch(Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
                 return false;
             }
 
@@ -92,7 +92,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), EventLogEntryType.Error);
                 return false;
             }
 
@@ -130,7 +130,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch(Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(null, ex.ToString(), EventLogEntryType.Error);
                 return null;
             }
         }
@@ -169,7 +169,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 catch(Exception ex)
                 {
-                    MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), EventLogEntryType.Error);
+                    MSRPDiagnostics.Instance.LogEvent(null, ex.ToString(), EventLogEntryType.Error);
                 }
             }
 
@@ -198,7 +198,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (Exception ex)
             {
-                MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), EventLogEntryType.Error);
+                MSRPDiagnostics.Instance.LogEvent(null, ex.ToString(), EventLogEntryType.Error);
                 return false;
             }
         }

@@ -46,7 +46,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 // created at this point.
                 if (SensorInfoCol == null || SensorInfoCol.Count < 1)
                 {
-                    MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, "写入本地的数据表为空", System.Diagnostics.EventLogEntryType.Warning);
+                    MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, "写入本地的数据表为空", System.Diagnostics.EventLogEntryType.Warning);
                     return false;
                 }
                 if (File.Exists(strModeDBName))
@@ -73,7 +73,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (System.Exception er)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, er.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, er.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
         }
@@ -113,7 +113,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (System.Exception er)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, er.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, er.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
         }
@@ -158,7 +158,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             }
             catch (System.Exception er)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, er.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, er.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
         }

@@ -55,7 +55,7 @@ namespace IXVOTEC.MSRP.KJACommon
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(this, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(this, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
         }

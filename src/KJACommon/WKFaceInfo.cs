@@ -89,7 +89,7 @@ namespace IXVOTEC.MSRP.KJACommon
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
             }
         }
 

@@ -247,7 +247,7 @@ namespace IXVOTEC.MSRP.KJASystemInfo
             }
             catch (Exception ex)
             {
-                MonitorCommon.MSRPDiagnostics.Instance.LoginEvent(null, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 return null;
             }
         }

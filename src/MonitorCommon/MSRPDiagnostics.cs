@@ -25,7 +25,7 @@ namespace MonitorCommon
         private MSRPDiagnostics()
         {
             // Checking or creating a source usually needs administrator rights. On any failure the
-            // log stays null and every LoginEvent call writes nothing.
+            // log stays null and every LogEvent call writes nothing.
             try
             {
                 // 指定事件日志的来源。  
@@ -50,7 +50,7 @@ namespace MonitorCommon
         /// <param name="sender"></param>
         /// <param name="strMessage"></param>
         /// <param name="MessageType"></param>
-        public void LoginEvent(Object sender, string strMessage, EventLogEntryType MessageType)
+        public void LogEvent(Object sender, string strMessage, EventLogEntryType MessageType)
         {
             if (m_SysEventLog != null)
             {
@@ -68,7 +68,7 @@ namespace MonitorCommon
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="strMessage"></param>
-        public void LoginEvent(Object sender, string strMessage)
+        public void LogEvent(Object sender, string strMessage)
         {
             if (m_SysEventLog != null)
             {
@@ -83,7 +83,7 @@ namespace MonitorCommon
         /// <summary>
         /// Always written as Information, with no sender part.
         /// </summary>
-        public void LoginEvent(string strMessage)
+        public void LogEvent(string strMessage)
         {
             if (m_SysEventLog != null)
             {
