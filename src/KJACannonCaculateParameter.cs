@@ -130,7 +130,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             {
                 string strSelCustom;
                 DataSet myData = new DataSet();
-                DataTable myTable = new DataTable();
+                DataTable myTable;
                 SqlDataAdapter myAdapter;
                 using (myConn)
                 {

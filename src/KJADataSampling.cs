@@ -119,7 +119,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 OleDbDataAdapter KJADBAdapter;
                 DataSet myDataSet = new DataSet();
                 DataTable CurrentTable;
-                KJAndKJAFieldOBJ KJSysParaInfo = new KJAndKJAFieldOBJ();
+                KJAndKJAFieldOBJ KJSysParaInfo;
 
 
 
@@ -166,7 +166,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 SqlDataAdapter KJDataAdapter;
                 DataSet myDataSet = new DataSet();
                 DataTable CurrentTable;
-                KJAndKJAFieldOBJ KJSysParaInfo = new KJAndKJAFieldOBJ();
+                KJAndKJAFieldOBJ KJSysParaInfo;
 
                 string strShortTableName = KJAZipClassName.GetShortTableName(
                     EnumTableName.SensorRealDataTable, m_MineCode, m_GroupCode);
@@ -221,7 +221,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 SqlDataAdapter KJDataAdapter;
                 DataSet myDataSet = new DataSet();
                 DataTable CurrentTable;
-                KJAndKJAFieldOBJ KJSysParaInfo = new KJAndKJAFieldOBJ();
+                KJAndKJAFieldOBJ KJSysParaInfo;
 
                 string strShortTableName = KJAZipClassName.GetShortTableName(
                     EnumTableName.SensorRealDataTable, m_MineCode, m_GroupCode);

@@ -23,7 +23,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
 		/// peak/valley list.
 		/// </summary>
 		private SortedList m_KvColInfo = new SortedList(0);
-		private bool IsCaculateCannon=true;
 		/// <summary>
 		/// 构造函数
 		/// </summary>
@@ -56,7 +55,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
 				SqlConnection cnn = new SqlConnection(MSRPKJAConnInfo.KJAConnString); 
 				SqlCommand cmd=cnn.CreateCommand();
 				//存储需要新建的信息对象
-				ArrayList NewInfoCol = new ArrayList(0);
 				ArrayList NewSensorCol= new ArrayList(0);
 				ArrayList NewInfoObjCol = new ArrayList(0);
 				Hashtable newhashCol= new Hashtable();

@@ -505,8 +505,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
             try
             {
                 float Value;
-                IKJAPoint currentPnt = new KJAPoint();
-                currentPnt = CurrentPnt;
                 //尖峰的缺省值为0.12
 
                 if (ExistPntCol.Count == 1)
@@ -540,25 +538,25 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
 
 
-                if (!ExistPntCol.ContainsKey(currentPnt.ProDataTimeValue))
+                if (!ExistPntCol.ContainsKey(CurrentPnt.ProDataTimeValue))
                 {
                     if (ExistPntCol.Count > 0)
                     {
                         // The indexing uses m_SensorValueCol, which is the same list object as
                         // ExistPntCol in the only caller.
                         Value = ((IKJAPoint)m_SensorValueCol.GetByIndex(ExistPntCol.Count - 1)).ProSensorValue;
-                        if (Value <= currentPnt.ProSensorValue)
+                        if (Value <= CurrentPnt.ProSensorValue)
                         {
                             
 
 
                             IKJAPoint FirstPnt = (IKJAPoint)ExistPntCol.GetByIndex(0);
-                            TimeSpan StartIntev = currentPnt.ProDataTimeValue - FirstPnt.ProDataTimeValue;
+                            TimeSpan StartIntev = CurrentPnt.ProDataTimeValue - FirstPnt.ProDataTimeValue;
                             if (StartIntev.TotalSeconds < this.m_WavPeakParaInfo.ProGetCannonFlagInfo.ProGetCannonStartFlagTimeInterv)//<240
                             {
-                                if (currentPnt.ProSensorValue >= FirstPnt.ProSensorValue * this.m_WavPeakParaInfo.ProGetCannonFlagInfo.ProCannonStartFlagStrength && !m_IsGetFlagValue)//30%
+                                if (CurrentPnt.ProSensorValue >= FirstPnt.ProSensorValue * this.m_WavPeakParaInfo.ProGetCannonFlagInfo.ProCannonStartFlagStrength && !m_IsGetFlagValue)//30%
                                 {
-                                    ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                                    ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                                     m_IsGetFlagValue = true;
                                     return false;
                                 }
@@ -567,7 +565,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                                     IKJAPoint LastPoint = (IKJAPoint)ExistPntCol.GetByIndex(ExistPntCol.Count - 1);
                                     if (!m_IsGetFlagValue && ExistPntCol.Count <= 1)
                                     {
-                                        double Distence = LastPoint.ProSensorValue - currentPnt.ProSensorValue;
+                                        double Distence = LastPoint.ProSensorValue - CurrentPnt.ProSensorValue;
                                         // While no flag is set, a drop of less than 0.02 (or any
                                         // rise) restarts the candidate from the current point, so
                                         // the first point tracks the local minimum.
@@ -575,7 +573,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                                         {
                                             ExistPntCol.Clear();
                                         }
-                                        ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                                        ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                                         return false;
                                     }
                                     else
@@ -589,11 +587,11 @@ namespace IXVOTEC.MSRP.KJADataSampling
                                             {
 
                                                 m_IsGetFlagValue = false;
-                                                ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                                                ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                                                 return true;
                                             }
                                         }
-                                        ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                                        ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                                         return false;
                                     }
                                 }
@@ -603,13 +601,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                                 if (!m_IsGetFlagValue)
                                 {
                                     ExistPntCol.Clear();
-                                    ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                                    ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                                     m_IsGetFlagValue = false;
                                     return false;
                                 }
                                 else
                                 {
-                                    ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                                    ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                                     m_IsGetFlagValue = false;
                                     return true;
 
@@ -620,14 +618,14 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         {
                             // Any fall breaks the rise, so the candidate restarts from this point.
                             ExistPntCol.Clear();
-                            ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                            ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                             m_IsGetFlagValue = false;
                             return false;
                         }
                     }
                     else
                     {
-                        ExistPntCol.Add(currentPnt.ProDataTimeValue, currentPnt);
+                        ExistPntCol.Add(CurrentPnt.ProDataTimeValue, CurrentPnt);
                         m_IsGetFlagValue = false;
                         return false;
                     }
@@ -659,7 +657,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 {
                     if (CurrentPnt.ProSensorValue <= ExistFirstPoint.ProSensorValue * this.m_WavPeakParaInfo.ProGetCannonFlagInfo.ProCannonEndFlagStrength)
                     {
-                        IKJAPoint Last = (IKJAPoint)ExistPntCol.GetByIndex(ExistPntCol.Count - 1);
                         m_TempCannonEndPnt = CurrentPnt;
                     }
                     return false;

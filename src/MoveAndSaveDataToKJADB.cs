@@ -44,7 +44,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         public bool MoveAndSaveSenosrValue(Hashtable SensorValueCol)
         {
             string strExecuteInfo="";
-String strExecuteSQL = "			";
+            string strExecuteSQL = "";
 			SqlParameter[] SQLParams;
 			float fResultValue;
 			float fResultKV;
@@ -52,7 +52,6 @@ String strExecuteSQL = "			";
             try
             {
 
-                string strTempSQLSentence = "";
                 // Walks the index table, not SensorValueCol, so sensors present only in the
                 // collection are not written.
                 for (int i = 0; i < m_SensorIndexTable.Rows.Count; i++)
@@ -60,7 +59,6 @@ String strExecuteSQL = "			";
                     DataRow ConRow = m_SensorIndexTable.Rows[i];
                     string strSensorCode = ConRow["SensorCode"].ToString();
                     string strSensorRecentTable = ConRow["RecentDataTable"].ToString();
-                    string strSensorHistoryTabel = ConRow["HistDataTable"].ToString();
                     string strSensorLogTable = ConRow["OperLogTable"].ToString();
 
                     // The Hashtable indexer yields null for a missing code, so indexed sensors
@@ -192,8 +190,7 @@ String strExecuteSQL = "			";
                 string strTempSQLSentence;
                 string strTempDeleteSentence;
                 string strLastSaveTime = "";
-                DateTime strSaveHistoryTime,strtempSaveHistoryTime,strSaveRecentTime;
-                string strTempRecentSenorTable;
+                DateTime SaveHistoryTime,CutoffTime,SaveRecentTime;
 
                 for (int i = 0; i < m_SensorIndexTable.Rows.Count; i++)
                 {
@@ -226,28 +223,28 @@ String strExecuteSQL = "			";
                         strLastSaveTime = FunRecentSaveTime().ToString();
                     }
 
-                    strSaveHistoryTime = Convert.ToDateTime(strLastSaveTime);
+                    SaveHistoryTime = Convert.ToDateTime(strLastSaveTime);
 
                     //把最近的实时数据保存到历史数据表中,仅保存24小时的数据
-                    strSaveRecentTime = Convert.ToDateTime(CurrentInfo.RecTimeValue); ;
+                    SaveRecentTime = Convert.ToDateTime(CurrentInfo.RecTimeValue);
                     // The cutoff is RecTime minus GetRealDataInterv days. For example, RecTime
                     // 10:00 with an interval of 1 gives 10:00 the day before. A last save later
                     // than the cutoff skips the sensor. The cutoff goes into the SQL with its full
                     // date and time.
-                    strtempSaveHistoryTime = strSaveRecentTime.AddDays(-1 * 
+                    CutoffTime = SaveRecentTime.AddDays(-1 * 
                         m_SysSetting.GetRealDataInterv);
-                    if (strSaveHistoryTime > strtempSaveHistoryTime)
+                    if (SaveHistoryTime > CutoffTime)
                         continue;
 
                     strTempSQLSentence = " INSERT INTO " + KJAZipClassName.GetFullTableNameByShortName(strSensorHistoryTable) +
                         "(SensorCode,DataValue,RecTime,Color,EvFlag,Perp,Flag,KvValue) "
                         + "SELECT SensorCode,DataValue,RecTime,Color,EvFlag,Perp,Flag,KvValue FROM " +
                         KJAZipClassName.GetFullTableNameByShortName(strSensorRecentTable) +
-                        " WHERE RecTime<'" + strtempSaveHistoryTime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+                        " WHERE RecTime<'" + CutoffTime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
 
                     strTempDeleteSentence = "DELETE FROM " + KJAZipClassName.GetFullTableNameByShortName(strSensorRecentTable) +
-                        " WHERE RecTime<'" + strtempSaveHistoryTime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+                        " WHERE RecTime<'" + CutoffTime.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
                     try
                     {
@@ -301,7 +298,7 @@ String strExecuteSQL = "			";
             {
                 SqlConnection SQLServerconn = new SqlConnection(MSRPKJAConnInfo.KJAConnString);
                 SqlCommand SQLCmd = SQLServerconn.CreateCommand();
-                DateTime strReturnInfo;
+                DateTime ReturnTime;
 
                 string strCurrentTable = KJAZipClassName.GetFullTableName(EnumTableName.RecordTable, 
                     ZipClassName.MineCode, ZipClassName.GroupCode);
@@ -313,13 +310,13 @@ String strExecuteSQL = "			";
                 {
                     SQLCmd.CommandText = strSQLsentence;
                     SQLServerconn.Open();
-                    strReturnInfo = Convert.ToDateTime(SQLCmd.ExecuteScalar().ToString());
+                    ReturnTime = Convert.ToDateTime(SQLCmd.ExecuteScalar().ToString());
                     SQLServerconn.Close();
-                    return strReturnInfo;
+                    return ReturnTime;
                 }
 
             }
-            catch (Exception ex)
+            catch
             {
                 return System.DateTime.Now.AddHours(-1);
             }

@@ -22,7 +22,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
             try
             {
                 string strDBName = "";
-                string strModeDBName = "";
                 DateTime week = System.DateTime.Now;
 
                 // The base directory ends with a separator, so GetParent yields the application
@@ -39,9 +38,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 }
                 m_strMDBWeekPath = "KJADataMode-" + week.ToString("yyyy-MM-dd") + ".mdb";
                 strDBName = path + m_strMDBWeekPath;
-                // Built from the same reading as strDBName, so the existence check and the write
-                // target are the same day's file.
-                strModeDBName = path+"KJADataMode-" + week.ToString("yyyy-MM-dd") + ".mdb";
                 // Null or empty input is logged and reported as false. The day's file has not been
                 // created at this point.
                 if (SensorInfoCol == null || SensorInfoCol.Count < 1)
@@ -49,7 +45,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     MonitorCommon.MSRPDiagnostics.Instance.LogEvent(null, "写入本地的数据表为空", System.Diagnostics.EventLogEntryType.Warning);
                     return false;
                 }
-                if (File.Exists(strModeDBName))
+                if (File.Exists(strDBName))
                 {
                     if (!FunWriteValueToDB(SensorInfoCol, strDBName))
                         return false;
