@@ -136,7 +136,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         {
             try
             {
-                EVENT_ServerToClientSensorCannonEnded dae = null;
+                EVENT_ServerToClientSensorCannonEnded tHandler = null;
 
                 if (HANDLER_CannonEnded != null)
                 {
@@ -152,14 +152,14 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     {
                         try
                         {
-                            dae = (EVENT_ServerToClientSensorCannonEnded)d;
-                            dae(tStrSensorCode, tEndTime);
+                            tHandler = (EVENT_ServerToClientSensorCannonEnded)d;
+                            tHandler(tStrSensorCode, tEndTime);
                         }
                         catch
                         {
                             // A subscriber that throws is unsubscribed, so later cannon-end events
                             // are not sent to it again.
-                            HANDLER_CannonEnded -= dae;
+                            HANDLER_CannonEnded -= tHandler;
                         }
                     }
                 }
@@ -182,7 +182,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         {
             try
             {
-                EVENT_ServerToClientSensorCannonStarted dae = null;
+                EVENT_ServerToClientSensorCannonStarted tHandler = null;
                 // The event is null when no client has subscribed, and then there is nothing to
                 // send.
                 if (HANDLER_CannonStarted == null)
@@ -195,17 +195,17 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     {
                         try
                         {
-                            dae = (EVENT_ServerToClientSensorCannonStarted)d;
-                            dae(pKJSensorValueInfo, pCannonTime, CannonValue, pCannonPlan);
+                            tHandler = (EVENT_ServerToClientSensorCannonStarted)d;
+                            tHandler(pKJSensorValueInfo, pCannonTime, CannonValue, pCannonPlan);
                         }
                         catch (Exception err)
                         {
-                            if (dae != null)
+                            if (tHandler != null)
                             {
-                                // The dae != null check covers a failure before the first
+                                // The tHandler != null check covers a failure before the first
                                 // assignment. Once it passes, the failed client is removed and the
                                 // removal is logged at Information level.
-                                HANDLER_CannonStarted -= dae;
+                                HANDLER_CannonStarted -= tHandler;
                                 MSRPDiagnostics.Instance.LogEvent(this, " 在放炮开始过中客户端退出连接:" + err.Message, System.Diagnostics.EventLogEntryType.Information);
                             }
                         }
@@ -335,7 +335,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
             try
             {
 
-                BroadCastEventHandler dae = null;
+                BroadCastEventHandler tHandler = null;
                 if (On_KJARealDataReleasetEvent == null)
                 {
                     return;
@@ -346,17 +346,17 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     {
                         try
                         {
-                            dae = (BroadCastEventHandler)d;
-                            dae(RemotingTable);
+                            tHandler = (BroadCastEventHandler)d;
+                            tHandler(RemotingTable);
                         }
                         catch (Exception err)
                         {
-                            if (dae != null)
+                            if (tHandler != null)
                             {
                                 MSRPDiagnostics.Instance.LogEvent(this, "在发布数据过程中客户端退出连接" + err.Message, System.Diagnostics.EventLogEntryType.FailureAudit);
                                 // Clients that fail while receiving real-time data are
                                 // unsubscribed. The failure is logged as FailureAudit, not Error.
-                                On_KJARealDataReleasetEvent -= dae;
+                                On_KJARealDataReleasetEvent -= tHandler;
                             }
                         }
                     }
@@ -518,9 +518,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 using (oOriginalSystemDB)
                 {
                     oOriginalSystemDB.Open();
-                    SqlDataAdapter aa = new SqlDataAdapter(strSql, oOriginalSystemDB);
+                    SqlDataAdapter MyDataAdapter = new SqlDataAdapter(strSql, oOriginalSystemDB);
                     DataSet t_IndexDS = new DataSet();
-                    aa.Fill(t_IndexDS, "SensorIndexTab");
+                    MyDataAdapter.Fill(t_IndexDS, "SensorIndexTab");
                     DataTable t_SensorTabel = t_IndexDS.Tables["SensorIndexTab"];
                     oOriginalSystemDB.Close();
                     return t_SensorTabel;
@@ -551,10 +551,10 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 using (oOriginalSystemDB)
                 {
                     oOriginalSystemDB.Open();
-                    SqlDataAdapter aa = new SqlDataAdapter(strSql,
+                    SqlDataAdapter MyDataAdapter = new SqlDataAdapter(strSql,
                         oOriginalSystemDB);
                     DataSet t_IndexDS = new DataSet();
-                    aa.Fill(t_IndexDS, "SaveLog");
+                    MyDataAdapter.Fill(t_IndexDS, "SaveLog");
                     DataTable t_SensorTabel = t_IndexDS.Tables["SaveLog"];
                     oOriginalSystemDB.Close();
                     return t_SensorTabel;

@@ -645,8 +645,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
 		{
 			try
 			{
-				KJSensorValueInfo ho=(KJSensorValueInfo)SensorValueCol[strSensorCode];
-				return ho;
+				return (KJSensorValueInfo)SensorValueCol[strSensorCode];
 			}
 			catch
 			{

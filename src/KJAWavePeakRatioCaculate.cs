@@ -413,7 +413,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
         /// </summary>
         private bool FunSaveWavePeakRatioInfo(KJACannonInfo NewCannnoInfo, KJACannonInfo OldCannonInfo, KJACannonCaculateParameter pParaInfo, ref float OutPeakRatio, ref float OutWidthRatio,out bool IsRatioOver)
         {
-            bool ISOver = true;
+            bool IsInLimits = true;
             try
             {
                 IsRatioOver = false;
@@ -422,20 +422,20 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     return false;
                 }
 
-                double NewArea = 0.0f;
-                double OldArea = 0.0f;
+                double NewWidth = 0.0f;
+                double OldWidth = 0.0f;
                 // This is the same peak-per-length ratio as in FunCaculateRatio, stored with at
                 // most two decimals. With the "#.##" format, a value below 1 loses its leading
                 // zero, for example 0.5 becomes ".5".
-                float NewGasMaxValue = (float)((NewCannnoInfo.ProPeakValuePnt.ProSensorValue / NewCannnoInfo.ProLenth) / (OldCannonInfo.ProPeakValuePnt.ProSensorValue / OldCannonInfo.ProLenth));
+                float GasStrengthRatio = (float)((NewCannnoInfo.ProPeakValuePnt.ProSensorValue / NewCannnoInfo.ProLenth) / (OldCannonInfo.ProPeakValuePnt.ProSensorValue / OldCannonInfo.ProLenth));
 
-                NewArea = NewCannnoInfo.FunGetWavWidth();
-                OldArea = OldCannonInfo.FunGetWavWidth();
-                float AreaRatio = (float)(NewArea / OldArea);
+                NewWidth = NewCannnoInfo.FunGetWavWidth();
+                OldWidth = OldCannonInfo.FunGetWavWidth();
+                float WaveWidthRatio = (float)(NewWidth / OldWidth);
                 string strResult = "";
                
-                ISOver = this.FunCaculateRatio(NewCannnoInfo, OldCannonInfo, pParaInfo, ref OutPeakRatio, ref OutWidthRatio);
-                if (ISOver)
+                IsInLimits = this.FunCaculateRatio(NewCannnoInfo, OldCannonInfo, pParaInfo, ref OutPeakRatio, ref OutWidthRatio);
+                if (IsInLimits)
                 {
                     IsRatioOver = false;
                 }
@@ -444,7 +444,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     IsRatioOver = true;
                 }
 
-                if (ISOver)
+                if (IsInLimits)
                 {
                     strResult = "指标未超限";
                 }
@@ -463,8 +463,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 TempCommand.Parameters.AddWithValue("@SensorCode", m_strSensorCode ?? "");
                 TempCommand.Parameters.AddWithValue("@MineCode", this.m_strMineCode ?? "");
                 TempCommand.Parameters.AddWithValue("@GroupCode", m_strGroupCode ?? "");
-                TempCommand.Parameters.AddWithValue("@GasStrengthRatio", NewGasMaxValue.ToString("#.##"));
-                TempCommand.Parameters.AddWithValue("@WaveLenthRatio", AreaRatio.ToString());
+                TempCommand.Parameters.AddWithValue("@GasStrengthRatio", GasStrengthRatio.ToString("#.##"));
+                TempCommand.Parameters.AddWithValue("@WaveLenthRatio", WaveWidthRatio.ToString());
                 TempCommand.Parameters.AddWithValue("@StartTimeNew", NewCannnoInfo.ProCannonStartPnt.ProDataTimeValue.ToString("yyyy-MM-dd HH:mm:ss"));
                 TempCommand.Parameters.AddWithValue("@EndTimeNew", NewCannnoInfo.ProCannonEndPnt.ProDataTimeValue.ToString("yyyy-MM-dd HH:mm:ss"));
                 TempCommand.Parameters.AddWithValue("@StartTimeOld", OldCannonInfo.ProCannonStartPnt.ProDataTimeValue.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -491,7 +491,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 // A failure after FunCaculateRatio (saving the record) keeps the ratios it
                 // computed and their over-limit result; before it, the ratios stay as passed in
                 // and IsRatioOver is false.
-                IsRatioOver = !ISOver;
+                IsRatioOver = !IsInLimits;
                 return false;
             }
 

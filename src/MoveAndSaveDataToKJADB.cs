@@ -137,16 +137,16 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         // One connection per sensor, which pooling lets reuse a physical
                         // connection. A failed insert is logged with its SQL and the loop moves
                         // on, so one bad sensor does not block the rest.
-                        SqlCommand cdm = conn.CreateCommand();
+                        SqlCommand cmd = conn.CreateCommand();
                         using (conn)
                         {
-                            cdm.CommandText = strExecuteSQL;
-                            cdm.Parameters.AddRange(SQLParams);
+                            cmd.CommandText = strExecuteSQL;
+                            cmd.Parameters.AddRange(SQLParams);
                             // Recorded before opening so the outer catch can name the last
                             // statement attempted.
                             strExecuteInfo = strExecuteSQL;
                             conn.Open();
-                            cdm.ExecuteNonQuery();
+                            cmd.ExecuteNonQuery();
                             conn.Close();
                         }
 
@@ -251,20 +251,20 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         //执行插入操作
                         SqlConnection conn = new SqlConnection(MSRPKJAConnInfo.KJAConnString 
                             + ";Connection Timeout=1000;Connection LifeTime=0");
-                        SqlCommand cdm = conn.CreateCommand();
+                        SqlCommand cmd = conn.CreateCommand();
                         using (conn)
                         {
 
                             // Insert runs before delete in one transaction so rows are copied
                             // before removal, or neither happens. An error is logged and the next
                             // sensor proceeds.
-                            cdm.CommandText = strTempSQLSentence;
+                            cmd.CommandText = strTempSQLSentence;
                             conn.Open();
-                            cdm.Transaction = conn.BeginTransaction();
-                            cdm.ExecuteNonQuery();
-                            cdm.CommandText = strTempDeleteSentence;
-                            cdm.ExecuteNonQuery();
-                            cdm.Transaction.Commit();
+                            cmd.Transaction = conn.BeginTransaction();
+                            cmd.ExecuteNonQuery();
+                            cmd.CommandText = strTempDeleteSentence;
+                            cmd.ExecuteNonQuery();
+                            cmd.Transaction.Commit();
                             conn.Close();
                         }
 
