@@ -92,8 +92,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
                     myComm.CommandText = strSelCustom;
                     // A null code is sent as an empty string, because AddWithValue with null
                     // leaves the parameter without a value.
-                    myComm.Parameters.AddWithValue("@MineCode", (object)strMineCode ?? "");
-                    myComm.Parameters.AddWithValue("@GroupCode", (object)strGroupCode ?? "");
+                    myComm.Parameters.AddWithValue("@MineCode", strMineCode ?? "");
+                    myComm.Parameters.AddWithValue("@GroupCode", strGroupCode ?? "");
                     myConn.Open();
 
                     //读取喷雾因子参数
@@ -181,7 +181,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 using (myConn)
                 {
                     myComm.CommandText = strSelCustom;
-                    myComm.Parameters.AddWithValue("@MineCode", (object)strMineCode ?? "");
+                    myComm.Parameters.AddWithValue("@MineCode", strMineCode ?? "");
                     myConn.Open();
 
                     //读取活动的工作面

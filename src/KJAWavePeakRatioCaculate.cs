@@ -383,7 +383,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
                 {
                     aConnection.Open();
                     aCommand.CommandText = strSql;
-                    aCommand.Parameters.AddWithValue("@DugFaceID", (object)m_WKFaceInfo.ProWKFaceID ?? "");
+                    aCommand.Parameters.AddWithValue("@DugFaceID", m_WKFaceInfo.ProWKFaceID ?? "");
                     aReader = aCommand.ExecuteReader();
                     while(aReader.Read())
                     {
@@ -458,8 +458,8 @@ namespace IXVOTEC.MSRP.KJADataSampling
 
                 string strWavSql = "INSERT INTO " + KJAZipClassName.GetFullTableName(EnumTableName.KJADATAOVERINFO) + " (WKFaceNameID,WKFaceName,SensorCode,MineCode,GroupCode,GasStrengthRatio,WaveLenthRatio,StartTimeNew,EndTimeNew,StartTimeOld,EndTimeOld,GasMaxValueTimeNew,GasMaxValueTimeOld,LenthNew,LenthOld,GashPeakValueNew,GashPeakValueOld,Result) VALUES ("
                                     + "@WKFaceNameID,@WKFaceName,@SensorCode,@MineCode,@GroupCode,@GasStrengthRatio,@WaveLenthRatio,@StartTimeNew,@EndTimeNew,@StartTimeOld,@EndTimeOld,@GasMaxValueTimeNew,@GasMaxValueTimeOld,@LenthNew,@LenthOld,@GashPeakValueNew,@GashPeakValueOld,@Result)";
-                TempCommand.Parameters.AddWithValue("@WKFaceNameID", (object)m_WKFaceInfo.ProWKFaceID ?? "");
-                TempCommand.Parameters.AddWithValue("@WKFaceName", (object)this.m_WKFaceInfo.ProWKFaceName ?? "");
+                TempCommand.Parameters.AddWithValue("@WKFaceNameID", m_WKFaceInfo.ProWKFaceID ?? "");
+                TempCommand.Parameters.AddWithValue("@WKFaceName", this.m_WKFaceInfo.ProWKFaceName ?? "");
                 TempCommand.Parameters.AddWithValue("@SensorCode", m_strSensorCode ?? "");
                 TempCommand.Parameters.AddWithValue("@MineCode", this.m_strMineCode ?? "");
                 TempCommand.Parameters.AddWithValue("@GroupCode", m_strGroupCode ?? "");

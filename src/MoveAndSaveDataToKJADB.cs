@@ -102,13 +102,13 @@ namespace IXVOTEC.MSRP.KJADataSampling
                         // SqlParameter infers types from the boxed values: float maps to real, and
                         // Color and Flag are stored as 1 or 0.
                         SQLParams = new SqlParameter[] {
-                            new SqlParameter("@SensorCode", (object)strSensorCode),
-                            new SqlParameter("@DataValue", (object)fResultValue),
-                            new SqlParameter("@Color", (object)(CurrentInfo.ColorValue ? 1 : 0)),
-                            new SqlParameter("@RecTime", (object)(CurrentInfo.RecTimeValue ?? "")),
-                            new SqlParameter("@Perp", (object)CurrentInfo.PrepValue),
-                            new SqlParameter("@Flag", (object)(CurrentInfo.FlagValue ? 1 : 0)),
-                            new SqlParameter("@KvValue", (object)fResultKV) };
+                            new SqlParameter("@SensorCode", strSensorCode),
+                            new SqlParameter("@DataValue", fResultValue),
+                            new SqlParameter("@Color", CurrentInfo.ColorValue ? 1 : 0),
+                            new SqlParameter("@RecTime", CurrentInfo.RecTimeValue ?? ""),
+                            new SqlParameter("@Perp", CurrentInfo.PrepValue),
+                            new SqlParameter("@Flag", CurrentInfo.FlagValue ? 1 : 0),
+                            new SqlParameter("@KvValue", fResultKV) };
 
                     }
                     //判断传感器状态
@@ -121,9 +121,9 @@ namespace IXVOTEC.MSRP.KJADataSampling
                             + "(SensorCode,DataValue,RecTime) "
                             + "VALUES(@SensorCode,@DataValue,@RecTime)";
                         SQLParams = new SqlParameter[] {
-                            new SqlParameter("@SensorCode", (object)(CurrentInfo.GetSensorCode ?? "")),
-                            new SqlParameter("@DataValue", (object)(CurrentInfo.ProOperValue ?? "")),
-                            new SqlParameter("@RecTime", (object)(CurrentInfo.RecTimeValue ?? "")) };
+                            new SqlParameter("@SensorCode", CurrentInfo.GetSensorCode ?? ""),
+                            new SqlParameter("@DataValue", CurrentInfo.ProOperValue ?? ""),
+                            new SqlParameter("@RecTime", CurrentInfo.RecTimeValue ?? "") };
 
                     }
 
