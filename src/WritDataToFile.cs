@@ -6,7 +6,7 @@ namespace IXVOTEC.MSRP.KJADataSampling
     class WritDataToFile
     {
         /// <summary>
-        /// Has no members, and the shown code does not use this class.
+        /// Has no members, and nothing in the service uses this class.
         /// </summary>
         public WritDataToFile()
         { 
