@@ -149,9 +149,6 @@ namespace IXVOTEC.MSRP.KJADataSampling
 			//获取当前时间
 			CurrentTime = KJACommonFunDefine.FunGetServerCurrentDate();
 
-            //获取传感器的保存时间
-            DataTable SaveLogTab = SensorMoveSaveInfo.FunGetSaveLogTable(m_strMineCode, m_strGroupCode);
-
 			// Full move on the tick that falls in the hour of GetCheckTime (hour, or hour:minute).
 			// The hour is not zero-padded, so 9 o'clock compares as "9".
 			if (CurrentTime.Hour.ToString() == m_KJASysInfo.GetCheckTime.Split(':')[0])
